@@ -1,0 +1,76 @@
+/* Stand-in for BepInEx: logging. Every line goes to Logger.Listeners; the console listener prints it. */
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+namespace BepInEx.Logging
+{
+    public enum LogLevel
+    {
+        Error,
+        Warning,
+        Info,
+        Debug
+    }
+
+    /// <summary>A named source of log lines (a plugin's Logger).</summary>
+    public sealed class ManualLogSource
+    {
+        public ManualLogSource(string sourceName)
+        {
+            SourceName = sourceName;
+        }
+
+        public string SourceName { get; }
+
+        public void LogError(object data) => Write(LogLevel.Error, data);
+
+        public void LogWarning(object data) => Write(LogLevel.Warning, data);
+
+        public void LogInfo(object data) => Write(LogLevel.Info, data);
+
+        public void LogDebug(object data) => Write(LogLevel.Debug, data);
+
+        private void Write(LogLevel level, object data)
+        {
+            LogEventArgs line = new LogEventArgs(data, level, this);
+            foreach (ILogListener listener in Logger.Listeners.ToArray())
+            {
+                listener.LogEvent(this, line);
+            }
+        }
+    }
+
+    public sealed class LogEventArgs : EventArgs
+    {
+        public LogEventArgs(object data, LogLevel level, ManualLogSource source)
+        {
+            Data = data;
+            Level = level;
+            Source = source;
+        }
+
+        public object Data { get; }
+        public LogLevel Level { get; }
+        public ManualLogSource Source { get; }
+
+        /// <summary>The console form, e.g. <c>[Info   : Yuji Itadori] text</c>.</summary>
+        public override string ToString() => $"[{Level,-7}: {Source.SourceName}] {Data}";
+    }
+
+    public interface ILogListener
+    {
+        void LogEvent(object sender, LogEventArgs eventArgs);
+    }
+
+    public static class Logger
+    {
+        /// <summary>Where every log line goes; starts with the console.</summary>
+        public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener> { new ConsoleLogListener() };
+    }
+
+    public sealed class ConsoleLogListener : ILogListener
+    {
+        public void LogEvent(object sender, LogEventArgs eventArgs) => Console.WriteLine(eventArgs);
+    }
+}
