@@ -493,7 +493,7 @@ namespace GojoSatoruMod.Visuals
         // borrowed light, a dark void with a bright heart and an expanding
         // ring of three bands, then motes, debris and (major) a scorch.
         internal static void Flash(CharacterBody caster, Vector3 point,
-            Vector3 aim, float radius, bool major)
+            Vector3 aim, float radius, bool major = false)
         {
             if (Resting())
             {

@@ -90,7 +90,9 @@ namespace BepInEx.Bootstrap
             PluginInfos[plugin.Metadata.GUID] = plugin;
             try
             {
-                new GameObject(plugin.Metadata.Name).AddComponent(plugin.Type);
+                GameObject host = new GameObject(plugin.Metadata.Name);
+                UnityEngine.Object.DontDestroyOnLoad(host);
+                host.AddComponent(plugin.Type);
             }
             catch (Exception e)
             {

@@ -67,6 +67,19 @@ namespace BepInEx.Logging
     {
         /// <summary>Where every log line goes; starts with the console.</summary>
         public static ICollection<ILogListener> Listeners { get; } = new List<ILogListener> { new ConsoleLogListener() };
+
+        private static readonly ManualLogSource Unity = new ManualLogSource("Unity Log");
+
+        /// <summary>Sends the engine's own log lines through the listeners too.</summary>
+        static Logger()
+        {
+            UnityEngine.Application.logMessageReceived += (condition, stackTrace, type) =>
+            {
+                if (type == UnityEngine.LogType.Log) Unity.LogInfo(condition);
+                else if (type == UnityEngine.LogType.Warning) Unity.LogWarning(condition);
+                else Unity.LogError(condition);
+            };
+        }
     }
 
     public sealed class ConsoleLogListener : ILogListener

@@ -147,8 +147,28 @@ namespace UnityEngine
         }
     }
 
+    public enum LogType
+    {
+        Error,
+        Assert,
+        Warning,
+        Log,
+        Exception
+    }
+
+    public delegate void LogCallback(string condition, string stackTrace, LogType type);
+
     public static class Application
     {
         public static bool isPlaying => true;
+
+        /// <summary>Every Debug line; written to the console when nothing listens.</summary>
+        public static event LogCallback logMessageReceived;
+
+        internal static void Report(string condition, LogType type)
+        {
+            if (logMessageReceived != null) logMessageReceived(condition, "", type);
+            else System.Console.WriteLine("[" + type + ": Unity Log] " + condition);
+        }
     }
 }

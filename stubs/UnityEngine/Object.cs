@@ -440,11 +440,9 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Write("Info   ", message);
-        public static void LogWarning(object message) => Write("Warning", message);
-        public static void LogError(object message) => Write("Error  ", message);
-        public static void LogException(Exception exception) => Write("Error  ", exception);
-
-        static void Write(string level, object message) => Console.WriteLine("[" + level + ": Unity Log] " + message);
+        public static void Log(object message) => Application.Report(message?.ToString(), LogType.Log);
+        public static void LogWarning(object message) => Application.Report(message?.ToString(), LogType.Warning);
+        public static void LogError(object message) => Application.Report(message?.ToString(), LogType.Error);
+        public static void LogException(Exception exception) => Application.Report(exception.ToString(), LogType.Exception);
     }
 }
