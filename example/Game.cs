@@ -1,7 +1,7 @@
 /*
  * The host's part of the example, kept in one class that the tests reuse: loads the plugin folder
  * through the BepInEx stand-in, starts the game and runs one command a line (loadout, skin, stage,
- * spawn, aim, press, step, status), writing what it prints to the given writer.
+ * spawn, aim, press, step, hit, status), writing what it prints to the given writer.
  */
 using System;
 using System.Globalization;
@@ -23,6 +23,8 @@ namespace Example
         /// <summary>Frames run after loading, for the plugins' start routines (Yuji's voices load a clip a frame).</summary>
         public const int StartFrames = 30;
         public const float BeetleHealth = 80f;
+        /// <summary>Twice a default body's mass, so a blow pushes a beetle a few metres, not across the room.</summary>
+        const float BeetleMass = 200f;
         public const string YujiSurvivor = "YujiItadori";
         /// <summary>How many of the latest sounds status names.</summary>
         const int LastSounds = 3;
@@ -89,6 +91,9 @@ namespace Example
                     case "step":
                         HostLoop.Step(Int(words[1]));
                         break;
+                    case "hit":
+                        Hit(Int(words[1]));
+                        break;
                     case "status":
                         Status();
                         break;
@@ -139,7 +144,9 @@ namespace Example
             body.isElite = flags.Contains("elite");
             HealthComponent health = prefab.AddComponent<HealthComponent>();
             prefab.AddComponent<TeamComponent>();
-            prefab.AddComponent<CharacterMotor>().useGravity = !flags.Contains("air");
+            CharacterMotor motor = prefab.AddComponent<CharacterMotor>();
+            motor.useGravity = !flags.Contains("air");
+            motor.mass = BeetleMass;
             prefab.AddComponent<CharacterDirection>();
             prefab.AddComponent<InputBankTest>();
             prefab.AddComponent<SkillLocator>();
@@ -157,6 +164,15 @@ namespace Example
             CharacterBody beetle = master.SpawnBody(footPosition, Quaternion.identity);
             UnityEngine.Object.Destroy(holder);
             return beetle;
+        }
+
+        /// <summary>The body nearest Yuji hits him for the damage, through HealthComponent.TakeDamage.</summary>
+        public void Hit(float damage)
+        {
+            CharacterBody target = Yuji();
+            CharacterBody from = CharacterBody.readOnlyInstancesList.Where(body => body != target)
+                .OrderBy(body => (body.corePosition - target.corePosition).sqrMagnitude).First();
+            target.healthComponent.TakeDamage(new DamageInfo { damage = damage, attacker = from.gameObject, position = target.corePosition });
         }
 
         /// <summary>Holds a skill button (Primary, Secondary, Utility, Special, Jump) or a KeyCode for the frames.</summary>
@@ -196,12 +212,14 @@ namespace Example
         }
 
         /// <summary>
-        /// One line a body (health, position, buffs, states); for Yuji also his cursed energy, skills,
-        /// vessel tier, the sounds played so far and what the HUD drew in the last frame.
+        /// The time, stage and live GameObjects, then one line a body (health, position, buffs,
+        /// states); for Yuji also his cursed energy, skills, vessel tier, armour and speeds, the
+        /// main camera's position, the outfit renderers shown (group/part), the sounds played so
+        /// far and what the HUD drew in the last frame.
         /// </summary>
         public void Status()
         {
-            output.WriteLine($"t={Time.time:0.00}s stage {RoR2.Run.instance.stageClearCount}");
+            output.WriteLine($"t={Time.time:0.00}s stage {RoR2.Run.instance.stageClearCount}, {UnityEngine.Object.FindObjectsOfType<GameObject>().Length} live objects");
             foreach (CharacterBody body in CharacterBody.readOnlyInstancesList)
             {
                 HealthComponent health = body.healthComponent;
@@ -213,11 +231,13 @@ namespace Example
                     .Select(machine => machine.customName + "=" + machine.state?.GetType().Name));
                 output.WriteLine($"{body.name} {health.health:0.#}/{health.fullHealth:0.#} at {Text(body.corePosition)} buffs [{buffs}] states [{states}]");
                 if (body != yuji) continue;
-                output.WriteLine($"  energy {Member(body, "CursedEnergyController", "Current"):0.#}/{Member(body, "CursedEnergyController", "Max"):0.#} vessel tier {Member(body, "YujiVessel", "Tier")}");
+                output.WriteLine($"  energy {Member(body, "CursedEnergyController", "Current"):0.#}/{Member(body, "CursedEnergyController", "Max"):0.#} vessel tier {Member(body, "YujiVessel", "Tier")} armour {body.armor:0.#} attack speed {body.attackSpeed:0.##} move speed {body.moveSpeed:0.##}");
+                output.WriteLine($"  main camera {(Camera.main ? Text(Camera.main.transform.position) : "none")}");
                 foreach (GenericSkill skill in body.GetComponents<GenericSkill>())
                 {
                     output.WriteLine($"  skill {skill.skillName}: {skill.skillDef?.skillName} stock {skill.stock}/{skill.maxStock} cooldown {skill.cooldownRemaining:0.00}");
                 }
+                output.WriteLine($"  outfit shown: {string.Join(" ", body.modelLocator.modelTransform.GetComponentsInChildren<SkinnedMeshRenderer>().Select(r => r.transform.parent.name + "/" + r.name))}");
                 output.WriteLine($"  sounds {AudioSource.Played.Count}: {string.Join(", ", AudioSource.Played.Skip(AudioSource.Played.Count - LastSounds).Select(clip => clip.name))}");
                 output.WriteLine($"  hud drew {GUI.Drawn.Count}:");
                 foreach (string drawn in GUI.Drawn)

@@ -3,6 +3,7 @@
  */
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using UnityEngine;
 
 namespace GojoSatoruMod
@@ -29,16 +30,30 @@ namespace GojoSatoruMod
         }
     }
 
-    /// <summary>Which texture files were looked up and whether each was there; a missing one is logged once.</summary>
+    /// <summary>
+    /// Which texture files were looked up and whether each was there, for one summary line; a
+    /// missing one is logged once.
+    /// </summary>
     internal static class TextureAudit
     {
         static readonly Dictionary<string, bool> entries = new Dictionary<string, bool>();
+        static bool summarized;
 
         internal static void Record(string directory, string textureName, bool available)
         {
             string key = directory + "/" + textureName;
             if (!available && (!entries.TryGetValue(key, out bool was) || was)) Plugin.Log.LogInfo("Texture audit: " + key + " is missing.");
             entries[key] = available;
+        }
+
+        /// <summary>Logs how many of the textures looked up were found, and which were not; the first time only.</summary>
+        internal static void LogSummary()
+        {
+            if (summarized) return;
+            summarized = true;
+            string[] missing = entries.Where(entry => !entry.Value).Select(entry => entry.Key).ToArray();
+            Plugin.Log.LogInfo("Texture audit: " + (entries.Count - missing.Length) + " of " + entries.Count + " textures found"
+                + (missing.Length > 0 ? ", missing " + string.Join(", ", missing) : "") + ".");
         }
     }
 }

@@ -34,6 +34,8 @@ namespace GojoSatoruMod.Components
         internal void Release()
         {
             if (!this) return;
+            // LateUpdate still runs this frame, before the Destroy takes effect.
+            body = null;
             transform.SetPositionAndRotation(restorePosition, restoreRotation);
             Destroy(this);
         }

@@ -330,11 +330,13 @@ namespace GojoSatoruMod.States
         }
 
         /// <summary>
-        /// Gravity is handed back however the state ENDED, and the wake lets go.
+        /// Gravity is handed back however the state ENDED, the dash's own speed stops with it (a
+        /// bounce carries on), and the wake lets go.
         /// </summary>
         public override void OnExit()
         {
             if (gravityHeld && characterMotor) characterMotor.useGravity = true;
+            if (gravityHeld && characterMotor && !recoiled) characterMotor.velocity = Vector3.zero;
             gravityHeld = false;
             if (wake) { wake.Close(); wake = null; }
             base.OnExit();

@@ -582,8 +582,8 @@ namespace GojoSatoruMod.States
         private void StartFiring()
         {
             firing = true;
-            // The first pulse goes out on the first firing frame.
-            nextTickAt = fixedAge;
+            // The first pulse and bleed go out on the first firing frame.
+            nextTickAt = nextBleedAt = fixedAge;
             // The end effect also shows on the first firing frame.
             nextTerminusAt = fixedAge;
             if (gatherVisual)
@@ -610,9 +610,9 @@ namespace GojoSatoruMod.States
             // Damage before the drain, so the pulse paid for lands on the same frame.
             if (fixedAge >= nextTickAt)
             {
-                // The next pulse is scheduled from the current frame, so pulses come about every
-                // 0.1 s, each with a forward push of 160.
-                nextTickAt = fixedAge + TickInterval;
+                // The next pulse is scheduled from this one's due time, so the frames' rounding
+                // does not stretch the 0.1 s between pulses; each has a forward push of 160.
+                nextTickAt += TickInterval;
                 JujutsuDamageUtility.FireCapsule(gameObject, GetTeam(), start, end,
                     BeamRadius,
                     damageStat * TickDamage + HealthDamage(),
@@ -648,7 +648,7 @@ namespace GojoSatoruMod.States
             // pulses.
             if (!NetworkServer.active || fixedAge < nextBleedAt)
                 return;
-            nextBleedAt = fixedAge + BleedInterval;
+            nextBleedAt += BleedInterval;
 
             var victims = CharacterBody.readOnlyInstancesList;
             if (victims == null)

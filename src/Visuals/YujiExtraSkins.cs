@@ -385,6 +385,7 @@ namespace GojoSatoruMod.Visuals
                 JujutsuNeckFit.NoteOutfitHeights(outfitTops);
                 Plugin.Log.LogInfo("Yuji extra skins: built " + built + " outfit renderers on "
                     + characterModel.name + ".");
+                TextureAudit.LogSummary();
             }
             catch (Exception exception)
             {

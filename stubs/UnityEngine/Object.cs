@@ -96,6 +96,30 @@ namespace UnityEngine
                 t.root.go.kept = true;
             }
         }
+
+        /// <summary>The live GameObjects active in the hierarchy, and their components, of that type.</summary>
+        public static T[] FindObjectsOfType<T>() where T : Object
+        {
+            var found = new List<T>();
+            foreach (GameObject go in HostLoop.objects)
+            {
+                if (go.activeInHierarchy)
+                {
+                    if (go is T match)
+                    {
+                        found.Add(match);
+                    }
+                    foreach (Component c in go.components)
+                    {
+                        if (c is T component)
+                        {
+                            found.Add(component);
+                        }
+                    }
+                }
+            }
+            return found.ToArray();
+        }
     }
 
     [Flags]
