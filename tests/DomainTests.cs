@@ -1,10 +1,9 @@
 /*
  * Issue 7: Domain Expansion on its key. The key casts a still 2.2 s cast paid in energy, then a room
- * of 26 m holds enemies by weight for 8 s and lets them go. This file's helpers read by reflection
- * the plugin's components (Member; the plugin is loaded at run time) and the live world (Theme).
+ * of 26 m holds enemies by weight for 8 s and lets them go. This file's helpers are Beetle and Theme,
+ * which reads the live world by reflection.
  */
 using System.Linq;
-using System.Reflection;
 using EntityStates;
 using RoR2;
 using RoR2.CharacterAI;
@@ -35,7 +34,7 @@ namespace Tests
 
             Host.Game.Press("T", 1);
             HostLoop.Step(1);
-            Assert.Equal(50f, (float)Member(yuji, "CursedEnergyController", "Current"), 1);
+            Assert.Equal(50f, Energy(yuji), 1);
             Assert.Equal("YujiDomainState", Weapon(yuji).state.GetType().Name);
             yuji.inputBank.aimDirection = Vector3.right;
             HostLoop.Step(60);
@@ -55,7 +54,7 @@ namespace Tests
             Assert.True(Theme());
             Vector3 held = beetle.corePosition;
             HostLoop.Step(100);
-            Assert.True(beetle.HasBuff(Held()));
+            Assert.True(beetle.HasBuff(Buff("bdYujiDomainHeld")));
             Assert.False(beetle.master.aiComponents[0].enabled);
             Assert.Equal(held, beetle.corePosition);
 
@@ -63,7 +62,7 @@ namespace Tests
             Assert.False(Theme());
             Assert.True(beetle.master.aiComponents[0].enabled);
             HostLoop.Step(30);
-            Assert.False(beetle.HasBuff(Held()));
+            Assert.False(beetle.HasBuff(Buff("bdYujiDomainHeld")));
             Assert.NotEqual(held, beetle.corePosition);
         }
 
@@ -86,12 +85,11 @@ namespace Tests
             Assert.DoesNotContain(AudioSource.Played, clip => clip.name == "yuji-domain-theme");
 
             CharacterBody broke = Host.Game.SpawnYuji(new Vector3(5, 0, 0));
-            Component energy = broke.GetComponents<Component>().Single(c => c.GetType().Name == "CursedEnergyController");
-            energy.GetType().GetProperty("Current", Any).SetValue(energy, 49f);
+            Energy(broke, 49f);
             Host.Game.Press("T", 1);
             Assert.IsType<Idle>(Weapon(broke).state);
             Assert.Equal(1, broke.GetComponents<GenericSkill>().Single(skill => skill.skillName == "SideDomain").stock);
-            Assert.True((float)Member(broke, "CursedEnergyController", "Current") > 49f);
+            Assert.True(Energy(broke) > 49f);
         }
 
         [Fact]
@@ -103,7 +101,7 @@ namespace Tests
             CharacterBody near = Beetle(-30, 0), far = Beetle(0, -32), outside = Beetle(0, 60);
             Host.Game.Press("T", 1);
             HostLoop.Step(Cast);
-            Assert.Equal(new[] { true, false, true, false, false }, new[] { boss, elite, near, far, outside }.Select(b => b.HasBuff(Held())));
+            Assert.Equal(new[] { true, false, true, false, false }, new[] { boss, elite, near, far, outside }.Select(b => b.HasBuff(Buff("bdYujiDomainHeld"))));
             Assert.True((outside.corePosition - yuji.corePosition).magnitude > 26f);
             Assert.Equal(0, Member(yuji, "YujiVessel", "Tier"));
 
@@ -121,22 +119,10 @@ namespace Tests
             Assert.NotEqual(was, boss.corePosition);
         }
 
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
-
         CharacterBody Beetle(float x, float z, params string[] flags) => Host.Game.SpawnBeetle(new Vector3(x, 0, z), flags);
 
-        static EntityStateMachine Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
-
-        static BuffDef Held() => Enumerable.Range(0, BuffCatalog.buffCount).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).Single(def => def.name == "bdYujiDomainHeld");
-
         /// <summary>Whether the domain theme's sound object is alive in the world.</summary>
-        static bool Theme() => ((System.Collections.IEnumerable)typeof(HostLoop).GetField("objects", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null))
+        static bool Theme() => ((System.Collections.IEnumerable)typeof(HostLoop).GetField("objects", Any).GetValue(null))
             .Cast<GameObject>().Any(go => go && go.name == "Sound yuji-domain-theme");
-
-        static object Member(CharacterBody body, string type, string member)
-        {
-            Component component = body.GetComponents<Component>().Single(c => c.GetType().Name == type);
-            return component.GetType().GetProperty(member, Any)?.GetValue(component) ?? component.GetType().GetField(member, Any).GetValue(component);
-        }
     }
 }

@@ -2,8 +2,8 @@
  * Issue 4: the effects. YujiFx's entry points build their objects through the shared visual helpers,
  * log no failure, and leave nothing once their time has run; then the rules those helpers keep (the
  * sequence runner's timing, the fragment budget, the ring, the held beam, Snap). The plugin is loaded
- * at run time, so its classes are reached by reflection (Fx, Call); live objects are counted through
- * the Unity stand-in's FindObjectsOfType.
+ * at run time, so its classes are reached by reflection (PluginType, Call); live objects are counted
+ * through the Unity stand-in's FindObjectsOfType.
  */
 using System;
 using System.Collections.Generic;
@@ -17,7 +17,6 @@ namespace Tests
 {
     public sealed class EffectsTests : HostTest
     {
-        const BindingFlags Any = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
         static readonly Color Red = new Color(1f, 0.1f, 0.1f, 1f);
 
         public EffectsTests(Host host) : base(host)
@@ -34,13 +33,13 @@ namespace Tests
             int logged = Host.Log.Count;
             Vector3 at = new Vector3(0f, 1f, 3f);
 
-            Call("YujiFx", "Ignite", at, Red, 1f, 0.3f);
-            Call("YujiFx", "Gather", caster.transform, Red, 0.5f, 0.4f);
-            Call("YujiFx", "Flash", caster, at, Vector3.forward, 2f, true);
-            Call("YujiFx", "Quake", Vector3.zero, Red, 6f, 0.4f, true);
-            Call("YujiFx", "Scissors", at, Vector3.forward, Vector3.right, Vector3.up, Red, 1.5f, 1f, 1f, 0.4f);
-            object wake = Call("YujiFx", "Streak", caster, Red, 1f, 5f);
-            object knot = Call("YujiFx", "Hold", at, Red, 0.2f);
+            Call("Visuals.YujiFx", "Ignite", at, Red, 1f, 0.3f);
+            Call("Visuals.YujiFx", "Gather", caster.transform, Red, 0.5f, 0.4f);
+            Call("Visuals.YujiFx", "Flash", caster, at, Vector3.forward, 2f, true);
+            Call("Visuals.YujiFx", "Quake", Vector3.zero, Red, 6f, 0.4f, true);
+            Call("Visuals.YujiFx", "Scissors", at, Vector3.forward, Vector3.right, Vector3.up, Red, 1.5f, 1f, 1f, 0.4f);
+            object wake = Call("Visuals.YujiFx", "Streak", caster, Red, 1f, 5f);
+            object knot = Call("Visuals.YujiFx", "Hold", at, Red, 0.2f);
             HostLoop.Step(2);
             string[] names = Live().Select(item => item.name).ToArray();
             foreach (string name in new[] { "YujiIgniteCore", "YujiGatherCore", "YujiFlashInnerEdge", "YujiFlashVoid",
@@ -66,7 +65,7 @@ namespace Tests
             Transform anchor = new GameObject("anchor").transform;
             var drawn = new List<float>();
             var fired = new List<string>();
-            var runner = (Component)Call("JujutsuFxSequence", "Run", 2f, anchor);
+            var runner = (Component)Call("Visuals.JujutsuFxSequence", "Run", 2f, anchor);
             GameObject child = new GameObject("child");
             child.transform.SetParent(runner.transform, false);
             Chain(runner, "While", new Action<float>(drawn.Add));
@@ -94,7 +93,7 @@ namespace Tests
         [Fact]
         public void TheBudgetRefusesPastItsCapAndCountsOnlyLivePieces()
         {
-            Type budget = Fx("JujutsuFxBudget");
+            Type budget = PluginType("Visuals.JujutsuFxBudget");
             object fragments = Enum.ToObject(budget.GetNestedType("Kind", Any), 0);
             int Available(int wanted) => (int)budget.GetMethod("Available", Any).Invoke(null, new[] { fragments, wanted });
             Assert.Equal(3, Available(3));
@@ -106,7 +105,7 @@ namespace Tests
             }
             Assert.Equal(0, Available(1));
 
-            Call("YujiFx", "Ignite", Vector3.zero, Red, 1f, 0.3f);
+            Call("Visuals.YujiFx", "Ignite", Vector3.zero, Red, 1f, 0.3f);
             HostLoop.Step(1);
             Assert.DoesNotContain(Live(), item => item.name.StartsWith("YujiIgnite"));
             Assert.Contains(Live(), item => item.name == "JujutsuMoteBurstGround"); // the motes fire without the flares
@@ -115,7 +114,7 @@ namespace Tests
             Assert.Equal(0, Available(1));
             HostLoop.Step(1);
             Assert.Equal(1, Available(3));
-            Call("YujiFx", "Ignite", Vector3.zero, Red, 1f, 0.3f);
+            Call("Visuals.YujiFx", "Ignite", Vector3.zero, Red, 1f, 0.3f);
             Assert.Single(Live(), item => item.name.StartsWith("YujiIgnite"));
         }
 
@@ -123,7 +122,7 @@ namespace Tests
         public void TheRingLiesInTheLocalXZPlaneTheHeldBeamOpensReaimsAndClosesAndSnapEndsAtZero()
         {
             Mesh mesh = new Mesh();
-            Call("JujutsuFxMesh", "Ring", mesh, 1f, 2f, Color.clear, Color.white, Color.clear, 12, 0f, 7, null);
+            Call("Visuals.JujutsuFxMesh", "Ring", mesh, 1f, 2f, Color.clear, Color.white, Color.clear, 12, 0f, 7, null);
             Assert.All(mesh.vertices, v => Assert.Equal(0f, v.y));
             Assert.Equal(new[] { 1f, 1.5f, 2f }, mesh.vertices.Select(v => (float)Math.Round(v.magnitude, 4)).Distinct().OrderBy(r => r));
             int[] tris = mesh.triangles;
@@ -132,10 +131,10 @@ namespace Tests
             {
                 Assert.True(Vector3.Cross(at[tris[i + 1]] - at[tris[i]], at[tris[i + 2]] - at[tris[i]]).y > 0f); // faces local up
             }
-            Call("JujutsuFxMesh", "Ring", mesh, 1f, 2f, Color.clear, Color.white, Color.clear, 12, 0.4f, 7, new Func<float, float>(angle => 0.5f));
+            Call("Visuals.JujutsuFxMesh", "Ring", mesh, 1f, 2f, Color.clear, Color.white, Color.clear, 12, 0.4f, 7, new Func<float, float>(angle => 0.5f));
             Assert.All(mesh.vertices, v => Assert.Equal(0.5f, v.y));
 
-            object beam = Activator.CreateInstance(Fx("JujutsuHeldBeam"));
+            object beam = Activator.CreateInstance(PluginType("Visuals.JujutsuHeldBeam"));
             void Beam(string method, params object[] args) => beam.GetType().GetMethod(method).Invoke(beam, args);
             bool IsOpen() => (bool)beam.GetType().GetProperty("IsOpen").GetValue(beam);
             Beam("Open", Vector3.zero, new Vector3(0f, 0f, 10f), 0.1f, Color.white, 0.2f, Red, 0.4f, Red);
@@ -151,17 +150,14 @@ namespace Tests
             HostLoop.Step(1);
             Assert.DoesNotContain(Live(), item => item.name.StartsWith("JujutsuHeldBeam"));
 
-            MethodInfo snap = Fx("JujutsuEase").GetMethod("Snap", Any);
+            MethodInfo snap = PluginType("Visuals.JujutsuEase").GetMethod("Snap", Any);
             Assert.Equal(0f, snap.Invoke(null, new object[] { 1f, 0.1f }));
             Assert.Equal(1f, (float)snap.Invoke(null, new object[] { 0.1f, 0.1f }), 4);
         }
 
         static GameObject[] Live() => UnityEngine.Object.FindObjectsOfType<GameObject>();
 
-        static Type Fx(string name) => AppDomain.CurrentDomain.GetAssemblies().First(a => a.GetName().Name == "GojoSatoruMod")
-            .GetType("GojoSatoruMod.Visuals." + name, true);
-
-        static object Call(string type, string method, params object[] args) => Fx(type).GetMethod(method, Any).Invoke(null, args);
+        static object Call(string type, string method, params object[] args) => PluginType(type).GetMethod(method, Any).Invoke(null, args);
 
         static void Chain(object runner, string method, params object[] args) => runner.GetType().GetMethod(method, Any).Invoke(runner, args);
     }

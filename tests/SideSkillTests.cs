@@ -1,11 +1,9 @@
 /*
  * Issue 6: the side skills on their keys (F: Piercing Blood, G: Divergent Quake or, with SideKick 1,
  * Scissors). Helpers of this file: Yuji (spawned without crits, aiming ahead), Beetle (an enemy
- * standing still, without regeneration) and Energy/SetEnergy, Member (the plugin's components by
- * reflection, the plugin is loaded at run time).
+ * standing still, without regeneration) and Skill.
  */
 using System.Linq;
-using System.Reflection;
 using EntityStates;
 using RoR2;
 using UnityEngine;
@@ -62,13 +60,13 @@ namespace Tests
             CharacterBody outer = Beetle(-14, 0, 0), beyond = Beetle(0, 0, -20);
             GenericSkill quake = Skill(yuji, "SideKick");
 
-            SetEnergy(yuji, 30f);
+            Energy(yuji, 30f);
             Host.Game.Press("G", 5);
             Assert.IsType<Idle>(Weapon(yuji).state);
             Assert.Equal(1, quake.stock);
             Assert.Equal(30f, Energy(yuji), 0);
 
-            SetEnergy(yuji, 100f);
+            Energy(yuji, 100f);
             HostLoop.Step(1);
             Host.Game.Press("G", 1);
             Assert.Equal(65f, Energy(yuji), 0);
@@ -97,7 +95,7 @@ namespace Tests
             CharacterBody aimed = Beetle(1.5f, 0, 7), aside = Beetle(-9, 0, 5), high = Beetle(0, 6, 7, "air");
             GenericSkill scissors = Skill(yuji, "SideKick");
             Assert.Equal(3, scissors.stock);
-            SetEnergy(yuji, 50f);
+            Energy(yuji, 50f);
 
             HostLoop.SetKey(KeyCode.G, true);
             HostLoop.Step(1);
@@ -151,14 +149,14 @@ namespace Tests
 
             GenericSkill beam = Skill(yuji, "SideReach");
             beam.stock = 1;
-            SetEnergy(yuji, 20f);
+            Energy(yuji, 20f);
             HostLoop.SetKey(KeyCode.F, true);
             HostLoop.Step(50);
             Assert.IsType<Idle>(Weapon(yuji).state);
             Assert.InRange(Energy(yuji), 0f, 1f);
 
             beam.stock = 1;
-            SetEnergy(yuji, 100f);
+            Energy(yuji, 100f);
             HostLoop.Step(10);
             Assert.IsType<Idle>(Weapon(yuji).state);
             HostLoop.SetKey(KeyCode.F, false);
@@ -217,24 +215,6 @@ namespace Tests
             return beetle;
         }
 
-        static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
-
         static GenericSkill Skill(CharacterBody body, string name) => body.GetComponents<GenericSkill>().Single(skill => skill.skillName == name);
-
-        static EntityStateMachine Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
-
-        static EntityStateMachine Body(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body");
-
-        static float Energy(CharacterBody yuji) => (float)Member(yuji, "CursedEnergyController", "Current");
-
-        static void SetEnergy(CharacterBody yuji, float value) => Property(yuji, "CursedEnergyController", "Current", out Component part).SetValue(part, value);
-
-        static object Member(CharacterBody body, string type, string name) => Property(body, type, name, out Component part).GetValue(part);
-
-        static PropertyInfo Property(CharacterBody body, string type, string name, out Component part)
-        {
-            part = body.GetComponents<Component>().First(component => component.GetType().Name == type);
-            return part.GetType().GetProperty(name, BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
-        }
     }
 }

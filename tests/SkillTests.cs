@@ -3,14 +3,11 @@
  * Kick, the Rush, the Black Flash and Soul Strike), then the rules they rest on. Damage is Yuji's
  * damage stat times each state's coefficient: his crit chance and the Black Flash chance are 0
  * unless a test raises the chance, so a crit comes only from a landed flash (the stand-in doubles
- * a crit). Beetle, Field, Energy and Config are this file's helpers (the plugin's members are read
- * by reflection, as it is loaded at run time).
+ * a crit). Beetle and Field are this file's helpers; Energy, Config and the rest are HostTest's.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using BepInEx.Configuration;
 using EntityStates;
 using RoR2;
 using UnityEngine;
@@ -20,7 +17,6 @@ namespace Tests
 {
     public sealed class SkillTests : HostTest, IDisposable
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         readonly float chance = Config("BlackFlashChance").Value;
 
         public SkillTests(Host host) : base(host)
@@ -123,7 +119,7 @@ namespace Tests
         {
             CharacterBody yuji = Yuji();
             CharacterBody beetle = Beetle(3f);
-            BuffDef flow = Enumerable.Range(0, BuffCatalog.buffCount).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).First(def => def.name == "bdYujiFlow");
+            BuffDef flow = Buff("bdYujiFlow");
             beetle.AddTimedBuff(flow, 60f);
             Energy(yuji, 34f);
             Host.Game.Press("Special", 1);
@@ -233,31 +229,8 @@ namespace Tests
             return body.healthComponent.health;
         }
 
-        static float Lost(CharacterBody body) => body.healthComponent.fullHealth - body.healthComponent.health;
-
         static double Round(float value) => Math.Round(value, 2);
 
-        static EntityStateMachine Weapon(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Weapon");
-
-        static EntityStateMachine Body(CharacterBody body) => EntityStateMachine.FindByCustomName(body.gameObject, "Body");
-
         static object Field(object target, string name) => target.GetType().GetField(name, Any).GetValue(target);
-
-        static object Member(CharacterBody body, string type, string name)
-        {
-            Component part = body.GetComponents<Component>().First(c => c.GetType().Name == type);
-            return part.GetType().GetProperty(name, Any).GetValue(part);
-        }
-
-        static float Energy(CharacterBody body) => (float)Member(body, "CursedEnergyController", "Current");
-
-        static void Energy(CharacterBody body, float value)
-        {
-            Component part = body.GetComponents<Component>().First(c => c.GetType().Name == "CursedEnergyController");
-            part.GetType().GetProperty("Current", Any).SetValue(part, value);
-        }
-
-        static ConfigEntry<float> Config(string name) => (ConfigEntry<float>)AppDomain.CurrentDomain.GetAssemblies()
-            .First(a => a.GetName().Name == "GojoSatoruMod").GetType("GojoSatoruMod.JujutsuConfig").GetField(name, Any).GetValue(null);
     }
 }

@@ -7,7 +7,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using Example;
 using RoR2;
 using UnityEngine;
@@ -17,7 +16,6 @@ namespace Tests
 {
     public sealed class SkinHudTests : HostTest, IDisposable
     {
-        const BindingFlags Any = BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         static readonly string[] Names = { "DEFAULT", "SECOND", "THIRD", "FOURTH", "FIFTH", "SIXTH", "SEVENTH" };
 
         public SkinHudTests(Host host) : base(host)
@@ -77,7 +75,7 @@ namespace Tests
             Assert.Equal("mixamorig:Hips", part.rootBone.name);
             Assert.Equal(part.bones.Length, part.sharedMesh.bindposes.Length);
 
-            float[] heights = (float[])PluginType("GojoSatoruMod.JujutsuNeckFit").GetProperty("OutfitHeights", Any).GetValue(null);
+            float[] heights = (float[])PluginType("JujutsuNeckFit").GetProperty("OutfitHeights", Any).GetValue(null);
             Assert.Equal(6, heights.Length);
             Assert.Equal(part.sharedMesh.vertices.Max(vertex => vertex.y), heights[2], 4);
         }
@@ -93,7 +91,7 @@ namespace Tests
             File.Move(file, file + ".away");
             try
             {
-                PluginType("GojoSatoruMod.Visuals.YujiExtraSkins").GetMethod("RegisterOnPrefab", Any).Invoke(null, new object[] { prefab });
+                PluginType("Visuals.YujiExtraSkins").GetMethod("RegisterOnPrefab", Any).Invoke(null, new object[] { prefab });
             }
             finally
             {
@@ -139,9 +137,6 @@ namespace Tests
         }
 
         static SurvivorDef Survivor() => SurvivorCatalog.allSurvivorDefs.Single(def => def.cachedName == Game.YujiSurvivor);
-
-        static Type PluginType(string name) =>
-            AppDomain.CurrentDomain.GetAssemblies().Single(assembly => assembly.GetName().Name == "GojoSatoruMod").GetType(name);
 
         /// <summary>What the GUI drew in the last frame: texture names and label texts.</summary>
         static string[] Drawn() => GUI.Drawn.Select(drawn => drawn.Substring(drawn.IndexOf(": ") + 2)).ToArray();

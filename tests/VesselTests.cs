@@ -1,13 +1,10 @@
 /*
- * Issue 8: the vessel streak, Sukuna's hands, the flow glow and the voices. The helpers reach the
- * plugin's members by reflection (it is loaded at run time); Dispose puts the Black Flash chance
- * back and clears the shared voice cooldown, a static the world reset keeps.
+ * Issue 8: the vessel streak, Sukuna's hands, the flow glow and the voices. Dispose puts the Black
+ * Flash chance back and clears the shared voice cooldown, a static the world reset keeps.
  */
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Reflection;
-using BepInEx.Configuration;
 using RoR2;
 using UnityEngine;
 using Xunit;
@@ -17,27 +14,26 @@ namespace Tests
 {
     public sealed class VesselTests : HostTest, IDisposable
     {
-        const BindingFlags Any = BindingFlags.Instance | BindingFlags.Static | BindingFlags.Public | BindingFlags.NonPublic;
         const float Full = 92f;
         readonly float chance;
 
         public VesselTests(Host host) : base(host)
         {
             Host.Game.Start();
-            chance = Chance.Value;
+            chance = Config("BlackFlashChance").Value;
             QuietVoices();
         }
 
         public void Dispose()
         {
-            Chance.Value = chance;
+            Config("BlackFlashChance").Value = chance;
             QuietVoices();
         }
 
         [Fact]
         public void LandedFlashesClimbTheStreakWithHealsArmourAndSpeedsUntilTheWindowLapses()
         {
-            Chance.Value = 100f;
+            Config("BlackFlashChance").Value = 100f;
             CharacterBody yuji = Yuji();
             float armor = yuji.armor, attack = yuji.attackSpeed, move = yuji.moveSpeed;
             CharacterBody[] struck = Enumerable.Range(0, 8).Select(i => Beetle(yuji, 2f)).ToArray();
@@ -57,14 +53,14 @@ namespace Tests
 
             HostLoop.Step(300);
             Assert.Equal(0, Member(yuji, "YujiVessel", "Tier"));
-            Assert.False(yuji.HasBuff(Flow()));
+            Assert.False(yuji.HasBuff(Buff("bdYujiFlow")));
             Assert.Equal(new[] { armor, attack, move }, new[] { yuji.armor, yuji.attackSpeed, yuji.moveSpeed });
         }
 
         [Fact]
         public void TheTopTierRefusesOneHeavyHitEachCooldown()
         {
-            Chance.Value = 100f;
+            Config("BlackFlashChance").Value = 100f;
             CharacterBody yuji = Yuji();
             Beetle(yuji, 2f);
             Punch(yuji);
@@ -91,17 +87,17 @@ namespace Tests
         [Fact]
         public void AKillOfHisOwnRefreshesTheWindowWithoutClimbing()
         {
-            Chance.Value = 100f;
+            Config("BlackFlashChance").Value = 100f;
             CharacterBody yuji = Yuji();
             Beetle(yuji, 2f);
             Punch(yuji);
             HostLoop.Step(200);
-            Chance.Value = 0f;
+            Config("BlackFlashChance").Value = 0f;
             Beetle(yuji, 2f, "1");
             Punch(yuji);
             HostLoop.Step(100);
             Assert.Equal(1, Member(yuji, "YujiVessel", "Tier"));
-            Assert.True(yuji.HasBuff(Flow()));
+            Assert.True(yuji.HasBuff(Buff("bdYujiFlow")));
             HostLoop.Step(175);
             Assert.Equal(0, Member(yuji, "YujiVessel", "Tier"));
         }
@@ -109,7 +105,7 @@ namespace Tests
         [Fact]
         public void SukunasHandsReachFurtherHitHarderDrainTheBarAndDropWhenDry()
         {
-            Chance.Value = 0f;
+            Config("BlackFlashChance").Value = 0f;
             CharacterBody yuji = Yuji();
             CharacterBody near = Beetle(yuji, 3f), far = Beetle(yuji, 7f), kicked = Beetle(yuji, 8.5f);
             Punch(yuji);
@@ -128,7 +124,7 @@ namespace Tests
             Punch(yuji);
             Assert.Equal(plain * 1.3f, 5000f - near.healthComponent.health, 2);
             Assert.True(far.healthComponent.health < 5000f);
-            Assert.Equal(50f - 51 * 0.12f, (float)Member(yuji, "CursedEnergyController", "Current"), 2);
+            Assert.Equal(50f - 51 * 0.12f, Energy(yuji), 2);
             Assert.Equal(Hands(yuji).Select(hand => hand.position), Object.FindObjectsOfType<Transform>()
                 .Where(t => t.name == "YujiSukunaHandEmber").Select(t => t.position).OrderBy(p => p.x));
             kicked = Beetle(yuji, 8.5f);
@@ -144,7 +140,7 @@ namespace Tests
         [Fact]
         public void TheFlowGlowHangsThreeTrailsOffEachPalmWhileTheBuffHolds()
         {
-            Chance.Value = 100f;
+            Config("BlackFlashChance").Value = 100f;
             CharacterBody yuji = Yuji();
             Beetle(yuji, 2f);
             Punch(yuji);
@@ -183,7 +179,7 @@ namespace Tests
         [Fact]
         public void TheSpawnLinePlaysAndTheFlashAndEffortLinesShareNineSeconds()
         {
-            Chance.Value = 100f;
+            Config("BlackFlashChance").Value = 100f;
             UnityEngine.Random.InitState(8);
             CharacterBody yuji = Yuji();
             HostLoop.Step(1);
@@ -208,13 +204,7 @@ namespace Tests
             Assert.Single(AudioSource.Played, clip => clip.name.StartsWith("yuji-flash"));
         }
 
-        static void QuietVoices() => Plugin("Content.YujiAssets").GetField("nextVoiceAllowedTime", Any).SetValue(null, 0f);
-
-        static ConfigEntry<float> Chance => (ConfigEntry<float>)Plugin("JujutsuConfig").GetField("BlackFlashChance", Any).GetValue(null);
-
-        static Type Plugin(string name) => AppDomain.CurrentDomain.GetAssemblies().Single(a => a.GetName().Name == "GojoSatoruMod").GetType("GojoSatoruMod." + name);
-
-        static BuffDef Flow() => Enumerable.Range(0, BuffCatalog.buffCount).Select(i => BuffCatalog.GetBuffDef((BuffIndex)i)).Single(def => def.name == "bdYujiFlow");
+        static void QuietVoices() => PluginType("Content.YujiAssets").GetField("nextVoiceAllowedTime", Any).SetValue(null, 0f);
 
         static IEnumerable<ParticleSystem> Embers() => Object.FindObjectsOfType<ParticleSystem>().Where(p => p.transform.parent && p.transform.parent.name == "YujiFlowEmber" && p.isPlaying);
 
@@ -256,18 +246,6 @@ namespace Tests
                 heals.Add(yuji.healthComponent.health - 1f);
                 yuji.healthComponent.health = 1f;
             }
-        }
-
-        static object Member(CharacterBody body, string type, string member)
-        {
-            Component component = body.GetComponents<Component>().Single(c => c.GetType().Name == type);
-            return component.GetType().GetProperty(member, Any)?.GetValue(component) ?? component.GetType().GetField(member, Any).GetValue(component);
-        }
-
-        static void Energy(CharacterBody body, float value)
-        {
-            Component component = body.GetComponents<Component>().Single(c => c.GetType().Name == "CursedEnergyController");
-            component.GetType().GetProperty("Current", Any).SetValue(component, value);
         }
     }
 }

@@ -9,8 +9,7 @@ namespace BepInEx.Logging
     {
         Error,
         Warning,
-        Info,
-        Debug
+        Info
     }
 
     /// <summary>A named source of log lines (a plugin's Logger).</summary>
@@ -28,8 +27,6 @@ namespace BepInEx.Logging
         public void LogWarning(object data) => Write(LogLevel.Warning, data);
 
         public void LogInfo(object data) => Write(LogLevel.Info, data);
-
-        public void LogDebug(object data) => Write(LogLevel.Debug, data);
 
         private void Write(LogLevel level, object data)
         {

@@ -83,7 +83,6 @@ namespace RoR2
         public CharacterDirection characterDirection => GetComponent<CharacterDirection>();
         public InputBankTest inputBank => GetComponent<InputBankTest>();
         public TeamComponent teamComponent => GetComponent<TeamComponent>();
-        public SkillLocator skillLocator => GetComponent<SkillLocator>();
         public ModelLocator modelLocator => GetComponent<ModelLocator>();
         /// <summary>The first hurt box under the body.</summary>
         public HurtBox mainHurtBox => GetComponentInChildren<HurtBox>();
@@ -257,8 +256,6 @@ namespace RoR2
         Neutral,
         Player,
         Monster,
-        Lunar,
-        Void,
         Count
     }
 

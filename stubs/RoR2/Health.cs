@@ -92,7 +92,6 @@ namespace RoR2
     [Flags]
     public enum DamageType
     {
-        Generic = 0,
         BypassArmor = 1 << 0,
         BypassBlock = 1 << 1
     }
@@ -101,7 +100,6 @@ namespace RoR2
     [Flags]
     public enum DamageSource
     {
-        NoneSpecified = 0,
         Primary = 1 << 0,
         Secondary = 1 << 1,
         Utility = 1 << 2,

@@ -147,8 +147,6 @@ namespace RoR2.CharacterAI
         {
             public CharacterBody characterBody;
 
-            public GameObject gameObject => characterBody ? characterBody.gameObject : null;
-
             public void Reset()
             {
                 characterBody = null;

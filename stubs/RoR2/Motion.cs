@@ -94,7 +94,6 @@ namespace RoR2
             public bool wasDown;
 
             public bool justPressed => down && !wasDown;
-            public bool justReleased => !down && wasDown;
 
             public void PushState(bool newState)
             {
@@ -109,7 +108,6 @@ namespace RoR2
         public ButtonState skill3;
         public ButtonState skill4;
         public ButtonState jump;
-        public ButtonState sprint;
 
         private Vector3 aim;
 

@@ -48,7 +48,6 @@ namespace RoR2.Skills
         public struct Variant
         {
             public SkillDef skillDef;
-            public UnlockableDef unlockableDef;
         }
 
         public Variant[] variants = Array.Empty<Variant>();

@@ -103,11 +103,8 @@ namespace EntityStates
         Any,
         Skill,
         PrioritySkill,
-        Pain,
         Stun,
-        Frozen,
-        Vehicle,
-        Death
+        Frozen
     }
 
     /// <summary>A state type as stored on a machine or a skill.</summary>
@@ -136,8 +133,6 @@ namespace EntityStates
         protected CharacterDirection characterDirection => outer.GetComponent<CharacterDirection>();
         protected InputBankTest inputBank => outer.GetComponent<InputBankTest>();
         protected SkillLocator skillLocator => outer.GetComponent<SkillLocator>();
-        protected HealthComponent healthComponent => outer.GetComponent<HealthComponent>();
-        protected ModelLocator modelLocator => outer.GetComponent<ModelLocator>();
 
         public virtual void OnEnter()
         {

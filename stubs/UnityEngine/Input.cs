@@ -1,17 +1,12 @@
 /* Stand-in for the Unity engine: Time, Input and KeyCode, Physics (the world is a floor at y = 0),
    colliders, LayerMask and Application. */
-using System;
-
 namespace UnityEngine
 {
     /// <summary>Advanced by HostLoop.Step: one frame is one fixed step.</summary>
     public static class Time
     {
         public static float time => (float)HostLoop.now;
-        public static float fixedTime => time;
-        public static float unscaledTime => time;
         public static float deltaTime => fixedDeltaTime;
-        public static float unscaledDeltaTime => fixedDeltaTime;
         public static float fixedDeltaTime { get; set; } = 0.02f;
         public static float realtimeSinceStartup => (float)HostLoop.real;
         public static int frameCount { get; internal set; }
@@ -20,10 +15,7 @@ namespace UnityEngine
     /// <summary>Keys held through HostLoop.SetKey; Down and Up compare with the previous frame.</summary>
     public static class Input
     {
-        public static bool anyKey => HostLoop.keys.Count > 0;
         public static bool GetKey(KeyCode key) => HostLoop.keys.Contains(key);
-        public static bool GetKeyDown(KeyCode key) => HostLoop.keys.Contains(key) && !HostLoop.lastKeys.Contains(key);
-        public static bool GetKeyUp(KeyCode key) => !HostLoop.keys.Contains(key) && HostLoop.lastKeys.Contains(key);
     }
 
     public enum KeyCode
@@ -49,8 +41,7 @@ namespace UnityEngine
     public enum QueryTriggerInteraction
     {
         UseGlobal,
-        Ignore,
-        Collide
+        Ignore
     }
 
     public struct RaycastHit
@@ -63,19 +54,11 @@ namespace UnityEngine
     /// <summary>The world is the floor y = 0 on layer 0 ("Default"); nothing else is hit.</summary>
     public static class Physics
     {
-        public const int IgnoreRaycastLayer = 4;
         public const int DefaultRaycastLayers = -5;
-        public const int AllLayers = -1;
-
-        public static Vector3 gravity { get; set; } = new Vector3(0f, -9.81f, 0f);
 
         public static bool Raycast(Vector3 origin, Vector3 direction, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
             Raycast(origin, direction, out _, maxDistance, layerMask, queryTriggerInteraction);
-
-        public static bool Raycast(Ray ray, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
-            Raycast(ray.origin, ray.direction, out _, maxDistance, layerMask, queryTriggerInteraction);
 
         public static bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance = Mathf.Infinity, int layerMask = DefaultRaycastLayers,
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal) =>
@@ -102,55 +85,34 @@ namespace UnityEngine
 
     public enum PrimitiveType
     {
-        Sphere, Capsule, Cylinder, Cube, Plane, Quad
+        Sphere
     }
 
     /// <summary>Kept for the callers; the floor is the only thing rays hit.</summary>
     public class Collider : Component
     {
-        public bool enabled { get; set; } = true;
-        public bool isTrigger { get; set; }
     }
 
     public sealed class SphereCollider : Collider
     {
-        public float radius { get; set; } = 0.5f;
     }
 
     public sealed class BoxCollider : Collider
     {
-        public Vector3 size { get; set; } = Vector3.one;
     }
 
     /// <summary>Layers: 0 "Default", 1 "TransparentFX", 2 "Ignore Raycast", 4 "Water", 5 "UI", 11 "World".</summary>
     public struct LayerMask
     {
-        static readonly string[] Layers = { "Default", "TransparentFX", "Ignore Raycast", null, "Water", "UI", null, null, null, null, null, "World" };
-
         public int value { get; set; }
 
         public static implicit operator int(LayerMask mask) => mask.value;
         public static implicit operator LayerMask(int intVal) => new LayerMask { value = intVal };
-
-        public static int NameToLayer(string layerName) => layerName == null ? -1 : Array.IndexOf(Layers, layerName);
-        public static string LayerToName(int layer) => layer >= 0 && layer < Layers.Length ? Layers[layer] ?? "" : "";
-
-        public static int GetMask(params string[] layerNames)
-        {
-            int mask = 0;
-            foreach (string name in layerNames)
-            {
-                int layer = NameToLayer(name);
-                mask |= layer >= 0 ? 1 << layer : 0;
-            }
-            return mask;
-        }
     }
 
     public enum LogType
     {
         Error,
-        Assert,
         Warning,
         Log,
         Exception
@@ -160,8 +122,6 @@ namespace UnityEngine
 
     public static class Application
     {
-        public static bool isPlaying => true;
-
         /// <summary>Every Debug line; written to the console when nothing listens.</summary>
         public static event LogCallback logMessageReceived;
 

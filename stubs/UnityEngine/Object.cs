@@ -52,40 +52,16 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original) => HostLoop.Clone(original, null, false, null, default);
 
-        public static Object Instantiate(Object original, Transform parent) => HostLoop.Clone(original, parent, false, null, default);
-
-        public static Object Instantiate(Object original, Transform parent, bool instantiateInWorldSpace) =>
-            HostLoop.Clone(original, parent, instantiateInWorldSpace, null, default);
-
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation) =>
             HostLoop.Clone(original, null, true, position, rotation);
 
-        public static Object Instantiate(Object original, Vector3 position, Quaternion rotation, Transform parent) =>
-            HostLoop.Clone(original, parent, true, position, rotation);
-
         public static T Instantiate<T>(T original) where T : Object => (T)Instantiate((Object)original);
-
-        public static T Instantiate<T>(T original, Transform parent) where T : Object => (T)Instantiate((Object)original, parent);
-
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object =>
-            (T)Instantiate((Object)original, parent, worldPositionStays);
 
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object =>
             (T)Instantiate((Object)original, position, rotation);
 
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation, Transform parent) where T : Object =>
-            (T)Instantiate((Object)original, position, rotation, parent);
-
         /// <summary>Destroys at the end of the frame, or <paramref name="t"/> seconds later.</summary>
         public static void Destroy(Object obj, float t = 0f) => HostLoop.Destroy(obj, t);
-
-        public static void DestroyImmediate(Object obj, bool allowDestroyingAssets = false)
-        {
-            if (!ReferenceEquals(obj, null))
-            {
-                HostLoop.DestroyNow(obj);
-            }
-        }
 
         /// <summary>Keeps the object's root through HostLoop.Reset.</summary>
         public static void DontDestroyOnLoad(Object target)
@@ -125,15 +101,7 @@ namespace UnityEngine
     [Flags]
     public enum HideFlags
     {
-        None = 0,
-        HideInHierarchy = 1,
-        HideInInspector = 2,
-        DontSaveInEditor = 4,
-        NotEditable = 8,
-        DontSaveInBuild = 16,
-        DontUnloadUnusedAsset = 32,
-        DontSave = 52,
-        HideAndDontSave = 61
+        DontUnloadUnusedAsset = 32
     }
 
     /// <summary>Marks a private field that Instantiate copies.</summary>
@@ -149,7 +117,6 @@ namespace UnityEngine
         internal readonly Type[] types;
 
         public RequireComponent(Type requiredComponent) => types = new[] { requiredComponent };
-        public RequireComponent(Type requiredComponent, Type requiredComponent2) => types = new[] { requiredComponent, requiredComponent2 };
     }
 
     public sealed class GameObject : Object
@@ -158,10 +125,6 @@ namespace UnityEngine
         internal readonly List<Component> components = new List<Component>();
         internal bool activeFlag = true, kept;
 
-        public GameObject() : this("New Game Object")
-        {
-        }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -169,16 +132,7 @@ namespace UnityEngine
             transform = (Transform)Attach(typeof(Transform));
         }
 
-        public GameObject(string name, params Type[] components) : this(name)
-        {
-            foreach (Type type in components)
-            {
-                AddComponent(type);
-            }
-        }
-
         public Transform transform { get; }
-        public GameObject gameObject => this;
         public int layer { get; set; }
         public string tag { get; set; } = "Untagged";
         public bool activeSelf => activeFlag;
@@ -259,12 +213,6 @@ namespace UnityEngine
             return default;
         }
 
-        public bool TryGetComponent<T>(out T component)
-        {
-            component = GetComponent<T>();
-            return component != null;
-        }
-
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
@@ -284,25 +232,6 @@ namespace UnityEngine
             if (includeInactive || activeInHierarchy)
             {
                 Collect(found, includeInactive, true);
-            }
-            return found.ToArray();
-        }
-
-        public T GetComponentInParent<T>(bool includeInactive = false)
-        {
-            T[] found = GetComponentsInParent<T>(includeInactive);
-            return found.Length > 0 ? found[0] : default;
-        }
-
-        public T[] GetComponentsInParent<T>(bool includeInactive = false)
-        {
-            var found = new List<T>();
-            for (Transform t = transform; (object)t != null; t = t.parentRef)
-            {
-                if (includeInactive || t.go.activeInHierarchy)
-                {
-                    t.go.Collect(found, false, false);
-                }
             }
             return found.ToArray();
         }
@@ -341,21 +270,11 @@ namespace UnityEngine
         public GameObject gameObject => go;
         public Transform transform => go?.transform;
 
-        public string tag
-        {
-            get => go.tag;
-            set => go.tag = value;
-        }
-
         public bool CompareTag(string tag) => go.CompareTag(tag);
-        public Component GetComponent(Type type) => go.GetComponent(type);
         public T GetComponent<T>() => go.GetComponent<T>();
-        public bool TryGetComponent<T>(out T component) => go.TryGetComponent(out component);
         public T[] GetComponents<T>() => go.GetComponents<T>();
         public T GetComponentInChildren<T>(bool includeInactive = false) => go.GetComponentInChildren<T>(includeInactive);
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) => go.GetComponentsInChildren<T>(includeInactive);
-        public T GetComponentInParent<T>(bool includeInactive = false) => go.GetComponentInParent<T>(includeInactive);
-        public T[] GetComponentsInParent<T>(bool includeInactive = false) => go.GetComponentsInParent<T>(includeInactive);
     }
 
     /// <summary>A component that can be enabled; its messages are sent by HostLoop.</summary>
@@ -396,19 +315,6 @@ namespace UnityEngine
 
         public Coroutine StartCoroutine(IEnumerator routine) => HostLoop.StartCoroutine(this, routine);
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine != null)
-            {
-                routine.done = true;
-            }
-        }
-
-        public void StopCoroutine(IEnumerator routine)
-        {
-            routines?.ForEach(c => c.done |= c.first == routine);
-        }
-
         public void StopAllCoroutines()
         {
             routines?.ForEach(c => c.done = true);
@@ -442,14 +348,6 @@ namespace UnityEngine
         }
     }
 
-    public sealed class WaitForEndOfFrame : YieldInstruction
-    {
-    }
-
-    public sealed class WaitForFixedUpdate : YieldInstruction
-    {
-    }
-
     /// <summary>A running coroutine: a stack of nested enumerators and what it waits for.</summary>
     public sealed class Coroutine : YieldInstruction
     {
@@ -464,8 +362,6 @@ namespace UnityEngine
 
     public static class Debug
     {
-        public static void Log(object message) => Application.Report(message?.ToString(), LogType.Log);
-        public static void LogWarning(object message) => Application.Report(message?.ToString(), LogType.Warning);
         public static void LogError(object message) => Application.Report(message?.ToString(), LogType.Error);
         public static void LogException(Exception exception) => Application.Report(exception.ToString(), LogType.Exception);
     }

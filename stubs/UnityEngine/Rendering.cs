@@ -1,5 +1,5 @@
 /* Stand-in for the Unity engine's rendering: meshes, materials, shaders, textures (PNG decoding
-   through StbImageSharp), sprites, renderers, trails, lines, particle systems, lights, cameras,
+   through StbImageSharp), sprites, renderers, trails, particle systems, lights, cameras,
    gradients and curves. They keep the data they are given and draw nothing. */
 using System;
 using System.Collections.Generic;
@@ -10,26 +10,20 @@ using UnityEngine.Rendering;
 namespace UnityEngine.Rendering
 {
     public enum IndexFormat { UInt16, UInt32 }
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum LightProbeUsage { Off, BlendProbes, UseProxyVolume = 2, CustomProvided = 4 }
-    public enum ReflectionProbeUsage { Off, BlendProbes, BlendProbesAndSkybox, Simple }
+    public enum ShadowCastingMode { Off, On }
+    public enum LightProbeUsage { Off, BlendProbes }
+    public enum ReflectionProbeUsage { Off, BlendProbes }
 }
 
 namespace UnityEngine
 {
-    public enum MotionVectorGenerationMode { Camera, Object, ForceNoMotion }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5, RGBAHalf = 17, RGBAFloat = 20 }
-    public enum SkinQuality { Auto = 0, Bone1 = 1, Bone2 = 2, Bone4 = 4 }
-    public enum LineTextureMode { Stretch, Tile, DistributePerSegment, RepeatPerSegment }
-    public enum LineAlignment { View, TransformZ = 2 }
-    public enum LightType { Spot, Directional, Point }
-    public enum LightShadows { None, Hard, Soft }
-    public enum ParticleSystemSimulationSpace { Local, World, Custom }
+    public enum TextureWrapMode { Repeat, Clamp }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum SkinQuality { Bone4 = 4 }
+    public enum LineTextureMode { Stretch }
+    public enum LineAlignment { View }
+    public enum ParticleSystemSimulationSpace { Local, World }
     public enum ParticleSystemStopBehavior { StopEmittingAndClear, StopEmitting }
-    public enum ParticleSystemShapeType { Sphere = 0, Hemisphere = 2, Cone = 4, Box = 5, Circle = 10, Edge = 12 }
-    public enum ParticleSystemRenderMode { Billboard, Stretch, HorizontalBillboard, VerticalBillboard, Mesh }
 
     public struct BoneWeight
     {
@@ -54,23 +48,11 @@ namespace UnityEngine
         public Vector3[] normals { get => (Vector3[])norms.Clone(); set => norms = Copy(value); }
         public Vector2[] uv { get => (Vector2[])(uvs[0] ?? new Vector2[0]).Clone(); set => uvs[0] = Copy(value); }
         public Color[] colors { get => (Color[])cols.Clone(); set => cols = Copy(value); }
-        public Color32[] colors32 { get => Array.ConvertAll(cols, c => (Color32)c); set => cols = Array.ConvertAll(value ?? new Color32[0], c => (Color)c); }
         public int[] triangles { get => (int[])tris.Clone(); set => tris = Copy(value); }
         public BoneWeight[] boneWeights { get => (BoneWeight[])weights.Clone(); set => weights = Copy(value); }
         public Matrix4x4[] bindposes { get => (Matrix4x4[])binds.Clone(); set => binds = Copy(value); }
 
         static T[] Copy<T>(IEnumerable<T> items) => items?.ToArray() ?? new T[0];
-
-        public void SetVertices(IEnumerable<Vector3> inVertices) => verts = Copy(inVertices);
-        public void SetNormals(IEnumerable<Vector3> inNormals) => norms = Copy(inNormals);
-        public void SetColors(IEnumerable<Color> inColors) => cols = Copy(inColors);
-        public void SetUVs(int channel, IEnumerable<Vector2> uvs) => this.uvs[channel] = Copy(uvs);
-        public void SetTriangles(IEnumerable<int> triangles, int submesh) => tris = Copy(triangles);
-        public int[] GetTriangles(int submesh) => triangles;
-
-        public void MarkDynamic()
-        {
-        }
 
         public void Clear(bool keepVertexLayout = true)
         {
@@ -86,19 +68,6 @@ namespace UnityEngine
             var b = new Bounds(verts.Length > 0 ? verts[0] : Vector3.zero, Vector3.zero);
             Array.ForEach(verts, b.Encapsulate);
             bounds = b;
-        }
-
-        public void RecalculateNormals()
-        {
-            var sum = new Vector3[verts.Length];
-            for (int i = 0; i + 2 < tris.Length; i += 3)
-            {
-                Vector3 n = Vector3.Cross(verts[tris[i + 1]] - verts[tris[i]], verts[tris[i + 2]] - verts[tris[i]]);
-                sum[tris[i]] += n;
-                sum[tris[i + 1]] += n;
-                sum[tris[i + 2]] += n;
-            }
-            norms = Array.ConvertAll(sum, n => n.normalized);
         }
     }
 
@@ -133,20 +102,7 @@ namespace UnityEngine
             this.shader = shader;
         }
 
-        public Material(Material source)
-        {
-            shader = source.shader;
-            name = source.name;
-            CopyPropertiesFromMaterial(source);
-        }
-
         public Shader shader { get; set; }
-
-        public Color color
-        {
-            get => GetColor("_Color");
-            set => SetColor("_Color", value);
-        }
 
         public Texture mainTexture
         {
@@ -183,21 +139,13 @@ namespace UnityEngine
 
         public bool HasProperty(string name) => name == "_Color" || name == "_MainTex" || props.ContainsKey(name);
         public void SetColor(string name, Color value) => props[name] = value;
-        public Color GetColor(string name) => Get(name, Color.white);
         public void SetFloat(string name, float value) => props[name] = value;
-        public float GetFloat(string name) => Get(name, 0f);
-        public void SetInt(string name, int value) => props[name] = (float)value;
-        public int GetInt(string name) => (int)GetFloat(name);
-        public void SetVector(string name, Vector4 value) => props[name] = value;
-        public Vector4 GetVector(string name) => Get(name, Vector4.zero);
         public void SetTexture(string name, Texture value) => props[name] = value;
         public Texture GetTexture(string name) => Get<Texture>(name, null);
         public void SetTextureScale(string name, Vector2 value) => props[name + "_ST.scale"] = value;
         public Vector2 GetTextureScale(string name) => Get(name + "_ST.scale", Vector2.one);
         public void SetTextureOffset(string name, Vector2 value) => props[name + "_ST.offset"] = value;
         public Vector2 GetTextureOffset(string name) => Get(name + "_ST.offset", Vector2.zero);
-        public bool IsKeywordEnabled(string keyword) => keywords.Contains(keyword);
-        public void DisableKeyword(string keyword) => keywords.Remove(keyword);
 
         public void EnableKeyword(string keyword)
         {
@@ -206,13 +154,6 @@ namespace UnityEngine
                 keywords.Add(keyword);
             }
         }
-
-        public void CopyPropertiesFromMaterial(Material mat)
-        {
-            props = new Dictionary<string, object>(mat.props);
-            keywords = new List<string>(mat.keywords);
-            queue = mat.queue;
-        }
     }
 
     public class Texture : Object
@@ -220,7 +161,6 @@ namespace UnityEngine
         public int width { get; internal set; }
         public int height { get; internal set; }
         public TextureWrapMode wrapMode { get; set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
     }
 
     /// <summary>Pixels kept row by row from the bottom (y = 0), as Unity.</summary>
@@ -269,18 +209,6 @@ namespace UnityEngine
             pixels = colors;
         }
 
-        public Color GetPixel(int x, int y) => pixels[Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1)];
-
-        public void SetPixel(int x, int y, Color color)
-        {
-            if (x >= 0 && y >= 0 && x < width && y < height)
-            {
-                pixels[y * width + x] = color;
-            }
-        }
-
-        public Color[] GetPixels() => (Color[])pixels.Clone();
-        public Color32[] GetPixels32() => Array.ConvertAll(pixels, c => (Color32)c);
         public void SetPixels(Color[] colors) => Array.Copy(colors, pixels, Math.Min(colors.Length, pixels.Length));
         public void SetPixels32(Color32[] colors) => SetPixels(Array.ConvertAll(colors, c => (Color)c));
 
@@ -338,15 +266,11 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] shared = new Material[0];
-        bool instanced;
 
-        public bool enabled { get; set; } = true;
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
         public LightProbeUsage lightProbeUsage { get; set; } = LightProbeUsage.BlendProbes;
         public ReflectionProbeUsage reflectionProbeUsage { get; set; } = ReflectionProbeUsage.BlendProbes;
-        public MotionVectorGenerationMode motionVectorGenerationMode { get; set; } = MotionVectorGenerationMode.Object;
-        public int sortingOrder { get; set; }
 
         public Material sharedMaterial
         {
@@ -360,41 +284,13 @@ namespace UnityEngine
             set
             {
                 shared = (Material[])(value ?? new Material[0]).Clone();
-                instanced = false;
             }
-        }
-
-        /// <summary>The renderer's own copies of its shared materials, made on first use.</summary>
-        public Material[] materials
-        {
-            get
-            {
-                if (!instanced)
-                {
-                    shared = Array.ConvertAll(shared, m => m ? new Material(m) { name = m.name + " (Instance)" } : m);
-                    instanced = true;
-                }
-                return (Material[])shared.Clone();
-            }
-            set => sharedMaterials = value;
-        }
-
-        public Material material
-        {
-            get => shared.Length > 0 ? materials[0] : null;
-            set => sharedMaterial = value;
         }
     }
 
     public sealed class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-
-        public Mesh mesh
-        {
-            get => sharedMesh;
-            set => sharedMesh = value;
-        }
     }
 
     public sealed class MeshRenderer : Renderer
@@ -415,10 +311,6 @@ namespace UnityEngine
         public float widthMultiplier { get; set; } = 1f;
         public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
         public Gradient colorGradient { get; set; } = new Gradient();
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
         public int numCornerVertices { get; set; }
         public int numCapVertices { get; set; }
         public LineTextureMode textureMode { get; set; }
@@ -426,45 +318,9 @@ namespace UnityEngine
         public float time { get; set; } = 5f;
         public float minVertexDistance { get; set; } = 0.1f;
         public bool autodestruct { get; set; }
-        public bool emitting { get; set; } = true;
 
         public void Clear()
         {
-        }
-    }
-
-    public sealed class LineRenderer : Renderer
-    {
-        Vector3[] points = new Vector3[0];
-
-        public float widthMultiplier { get; set; } = 1f;
-        public AnimationCurve widthCurve { get; set; } = new AnimationCurve(new Keyframe(0f, 1f));
-        public Gradient colorGradient { get; set; } = new Gradient();
-        public float startWidth { get; set; } = 1f;
-        public float endWidth { get; set; } = 1f;
-        public Color startColor { get; set; } = Color.white;
-        public Color endColor { get; set; } = Color.white;
-        public int numCornerVertices { get; set; }
-        public int numCapVertices { get; set; }
-        public LineTextureMode textureMode { get; set; }
-        public LineAlignment alignment { get; set; }
-
-        public bool useWorldSpace { get; set; } = true;
-        public bool loop { get; set; }
-
-        public int positionCount
-        {
-            get => points.Length;
-            set => Array.Resize(ref points, value);
-        }
-
-        public void SetPosition(int index, Vector3 position) => points[index] = position;
-        public Vector3 GetPosition(int index) => points[index];
-
-        public void SetPositions(Vector3[] positions)
-        {
-            positionCount = positions.Length;
-            positions.CopyTo(points, 0);
         }
     }
 
@@ -473,11 +329,10 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         float duration = 5f, gravityModifier, rate = 10f, angle = 25f, radius = 1f;
-        bool loop = true, playOnAwake = true, stopped, emissionEnabled = true, shapeEnabled = true;
+        bool loop = true, stopped;
         MinMaxCurve startLifetime = 5f, startSpeed = 5f, startSize = 1f;
         MinMaxGradient startColor = Color.white;
         ParticleSystemSimulationSpace simulationSpace;
-        ParticleSystemShapeType shapeType = ParticleSystemShapeType.Cone;
         int maxParticles = 1000;
         double begun = HostLoop.now;
 
@@ -488,17 +343,9 @@ namespace UnityEngine
 
         public bool isPlaying => !stopped && (loop || HostLoop.now - begun < duration + startLifetime.constantMax);
 
-        public void Play(bool withChildren = true)
-        {
-            stopped = false;
-            begun = HostLoop.now;
-        }
-
         public void Stop(bool withChildren = true, ParticleSystemStopBehavior stopBehavior = ParticleSystemStopBehavior.StopEmitting) => stopped = true;
 
         public void Emit(int count) => particleCount = Math.Min(maxParticles, particleCount + count);
-
-        public void Clear(bool withChildren = true) => particleCount = 0;
 
         public struct MainModule
         {
@@ -506,16 +353,12 @@ namespace UnityEngine
 
             internal MainModule(ParticleSystem system) => s = system;
 
-            public float duration { get => s.duration; set => s.duration = value; }
-            public bool loop { get => s.loop; set => s.loop = value; }
-            public bool playOnAwake { get => s.playOnAwake; set => s.playOnAwake = value; }
             public MinMaxCurve startLifetime { get => s.startLifetime; set => s.startLifetime = value; }
             public MinMaxCurve startSpeed { get => s.startSpeed; set => s.startSpeed = value; }
             public MinMaxCurve startSize { get => s.startSize; set => s.startSize = value; }
             public MinMaxGradient startColor { get => s.startColor; set => s.startColor = value; }
             public float gravityModifier { get => s.gravityModifier; set => s.gravityModifier = value; }
             public ParticleSystemSimulationSpace simulationSpace { get => s.simulationSpace; set => s.simulationSpace = value; }
-            public int maxParticles { get => s.maxParticles; set => s.maxParticles = value; }
         }
 
         public struct EmissionModule
@@ -524,7 +367,6 @@ namespace UnityEngine
 
             internal EmissionModule(ParticleSystem system) => s = system;
 
-            public bool enabled { get => s.emissionEnabled; set => s.emissionEnabled = value; }
             public MinMaxCurve rateOverTime { get => s.rate; set => s.rate = value.constant; }
         }
 
@@ -534,8 +376,6 @@ namespace UnityEngine
 
             internal ShapeModule(ParticleSystem system) => s = system;
 
-            public bool enabled { get => s.shapeEnabled; set => s.shapeEnabled = value; }
-            public ParticleSystemShapeType shapeType { get => s.shapeType; set => s.shapeType = value; }
             public float angle { get => s.angle; set => s.angle = value; }
             public float radius { get => s.radius; set => s.radius = value; }
         }
@@ -580,29 +420,19 @@ namespace UnityEngine
             public Color colorMin { get; set; }
             public Color colorMax { get; set; }
 
-            public Color color
-            {
-                get => colorMax;
-                set => colorMin = colorMax = value;
-            }
-
             public static implicit operator MinMaxGradient(Color color) => new MinMaxGradient(color);
         }
     }
 
     public sealed class ParticleSystemRenderer : Renderer
     {
-        public ParticleSystemRenderMode renderMode { get; set; }
     }
 
     public sealed class Light : Behaviour
     {
-        public LightType type { get; set; } = LightType.Point;
         public Color color { get; set; } = Color.white;
         public float intensity { get; set; } = 1f;
         public float range { get; set; } = 10f;
-        public float spotAngle { get; set; } = 30f;
-        public LightShadows shadows { get; set; }
     }
 
     public sealed class Camera : Behaviour
@@ -622,19 +452,6 @@ namespace UnityEngine
                 cameras.RemoveAll(c => c.destroyed);
                 return cameras.Find(c => c.isActiveAndEnabled && c.CompareTag("MainCamera"));
             }
-        }
-
-        public float fieldOfView { get; set; } = 60f;
-        public float nearClipPlane { get; set; } = 0.3f;
-        public float farClipPlane { get; set; } = 1000f;
-        public float aspect => (float)Screen.width / Screen.height;
-
-        /// <summary>Pixels from the bottom left; z is the distance in front of the camera.</summary>
-        public Vector3 WorldToScreenPoint(Vector3 position)
-        {
-            Vector3 p = transform.InverseTransformPoint(position);
-            float f = Screen.height / 2f / Mathf.Tan(fieldOfView * Mathf.Deg2Rad / 2f);
-            return p.z == 0f ? new Vector3(0f, 0f, 0f) : new Vector3(Screen.width / 2f + p.x / p.z * f, Screen.height / 2f + p.y / p.z * f, p.z);
         }
     }
 
@@ -685,31 +502,6 @@ namespace UnityEngine
             this.colorKeys = colorKeys;
             this.alphaKeys = alphaKeys;
         }
-
-        public Color Evaluate(float time)
-        {
-            Color c = Color.white;
-            if (colors.Length > 0)
-            {
-                float u = Span(Array.ConvertAll(colors, k => k.time), time, out int i, out int j);
-                c = Color.Lerp(colors[i].color, colors[j].color, u);
-            }
-            if (alphas.Length > 0)
-            {
-                float u = Span(Array.ConvertAll(alphas, k => k.time), time, out int i, out int j);
-                c.a = Mathf.Lerp(alphas[i].alpha, alphas[j].alpha, u);
-            }
-            return c;
-        }
-
-        /// <summary>The keys around <paramref name="t"/> and the fraction between them.</summary>
-        static float Span(float[] times, float t, out int lo, out int hi)
-        {
-            hi = Array.FindIndex(times, x => x >= t);
-            hi = hi < 0 ? times.Length - 1 : hi;
-            lo = Math.Max(hi - 1, 0);
-            return Mathf.InverseLerp(times[lo], times[hi], t);
-        }
     }
 
     public struct Keyframe
@@ -747,51 +539,6 @@ namespace UnityEngine
         {
             get => (Keyframe[])keyframes.Clone();
             set => keyframes = (value ?? new Keyframe[0]).OrderBy(k => k.time).ToArray();
-        }
-
-        public int length => keyframes.Length;
-
-        public int AddKey(float time, float value) => AddKey(new Keyframe(time, value));
-
-        public int AddKey(Keyframe key)
-        {
-            keys = keyframes.Append(key).ToArray();
-            return Array.IndexOf(keyframes, key);
-        }
-
-        public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd)
-        {
-            float slope = timeEnd != timeStart ? (valueEnd - valueStart) / (timeEnd - timeStart) : 0f;
-            return new AnimationCurve(new Keyframe(timeStart, valueStart, 0f, slope), new Keyframe(timeEnd, valueEnd, slope, 0f));
-        }
-
-        public static AnimationCurve EaseInOut(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
-            new AnimationCurve(new Keyframe(timeStart, valueStart), new Keyframe(timeEnd, valueEnd));
-
-        public float Evaluate(float time)
-        {
-            if (keyframes.Length == 0)
-            {
-                return 0f;
-            }
-            if (time <= keyframes[0].time)
-            {
-                return keyframes[0].value;
-            }
-            int i = Array.FindIndex(keyframes, k => k.time >= time);
-            if (i < 0)
-            {
-                return keyframes[keyframes.Length - 1].value;
-            }
-            Keyframe a = keyframes[i - 1], b = keyframes[i];
-            float dt = b.time - a.time;
-            if (dt <= 0f || float.IsInfinity(a.outTangent) || float.IsInfinity(b.inTangent))
-            {
-                return dt <= 0f ? b.value : a.value;
-            }
-            float s = (time - a.time) / dt, s2 = s * s, s3 = s2 * s;
-            return (2f * s3 - 3f * s2 + 1f) * a.value + (s3 - 2f * s2 + s) * dt * a.outTangent
-                + (-2f * s3 + 3f * s2) * b.value + (s3 - s2) * dt * b.inTangent;
         }
     }
 }

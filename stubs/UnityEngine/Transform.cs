@@ -4,12 +4,6 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum Space
-    {
-        World,
-        Self
-    }
-
     public class Transform : Component, IEnumerable
     {
         internal Transform parentRef;
@@ -40,12 +34,6 @@ namespace UnityEngine
             set => ls = value;
         }
 
-        public Vector3 localEulerAngles
-        {
-            get => lr.eulerAngles;
-            set => lr = Quaternion.Euler(value);
-        }
-
         public Matrix4x4 localToWorldMatrix => (object)parentRef == null ? Matrix4x4.TRS(lp, lr, ls) : parentRef.localToWorldMatrix * Matrix4x4.TRS(lp, lr, ls);
         public Matrix4x4 worldToLocalMatrix => localToWorldMatrix.inverse;
 
@@ -61,30 +49,12 @@ namespace UnityEngine
             set => lr = (object)parentRef == null ? value : Quaternion.Inverse(parentRef.rotation) * value;
         }
 
-        public Vector3 eulerAngles
-        {
-            get => rotation.eulerAngles;
-            set => rotation = Quaternion.Euler(value);
-        }
-
         public Vector3 lossyScale => (object)parentRef == null ? ls : Vector3.Scale(parentRef.lossyScale, ls);
 
         public Vector3 forward
         {
             get => rotation * Vector3.forward;
             set => rotation = Quaternion.LookRotation(value);
-        }
-
-        public Vector3 right
-        {
-            get => rotation * Vector3.right;
-            set => rotation = Quaternion.FromToRotation(Vector3.right, value);
-        }
-
-        public Vector3 up
-        {
-            get => rotation * Vector3.up;
-            set => rotation = Quaternion.FromToRotation(Vector3.up, value);
         }
 
         public Transform parent
@@ -109,8 +79,6 @@ namespace UnityEngine
         public int childCount => children.Count;
 
         public Transform GetChild(int index) => children[index];
-
-        public int GetSiblingIndex() => (object)parentRef == null ? 0 : parentRef.children.IndexOf(this);
 
         public IEnumerator GetEnumerator() => children.ToArray().GetEnumerator();
 
@@ -140,8 +108,6 @@ namespace UnityEngine
             }
             return false;
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform p, bool worldPositionStays)
         {
@@ -184,40 +150,6 @@ namespace UnityEngine
         {
             lp = localPosition;
             lr = localRotation;
-        }
-
-        public Vector3 TransformPoint(Vector3 position) => localToWorldMatrix.MultiplyPoint3x4(position);
-        public Vector3 InverseTransformPoint(Vector3 position) => worldToLocalMatrix.MultiplyPoint3x4(position);
-        public Vector3 TransformDirection(Vector3 direction) => rotation * direction;
-        public Vector3 InverseTransformDirection(Vector3 direction) => Quaternion.Inverse(rotation) * direction;
-
-        public void LookAt(Transform target) => LookAt(target.position, Vector3.up);
-        public void LookAt(Transform target, Vector3 worldUp) => LookAt(target.position, worldUp);
-        public void LookAt(Vector3 worldPosition) => LookAt(worldPosition, Vector3.up);
-
-        public void LookAt(Vector3 worldPosition, Vector3 worldUp)
-        {
-            Vector3 look = worldPosition - position;
-            if (look.sqrMagnitude > 1e-12f)
-            {
-                rotation = Quaternion.LookRotation(look, worldUp);
-            }
-        }
-
-        public void Rotate(float xAngle, float yAngle, float zAngle) => Rotate(new Vector3(xAngle, yAngle, zAngle), Space.Self);
-        public void Rotate(Vector3 eulers, Space relativeTo = Space.Self) => Turn(Quaternion.Euler(eulers), relativeTo);
-        public void Rotate(Vector3 axis, float angle, Space relativeTo = Space.Self) => Turn(Quaternion.AngleAxis(angle, axis), relativeTo);
-
-        void Turn(Quaternion turn, Space relativeTo)
-        {
-            if (relativeTo == Space.Self)
-            {
-                lr *= turn;
-            }
-            else
-            {
-                rotation = turn * rotation;
-            }
         }
     }
 }
