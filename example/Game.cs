@@ -1,7 +1,7 @@
 /*
  * The host's part of the example, kept in one class that the tests reuse: loads the plugin folder
  * through the BepInEx stand-in, starts the game and runs one command a line (loadout, skin, stage,
- * spawn, aim, press, step, hit, status), writing what it prints to the given writer.
+ * spawn, aim, press, step, hit, status, ui), writing what it prints to the given writer.
  */
 using System;
 using System.Globalization;
@@ -34,6 +34,9 @@ namespace Example
         readonly TextWriter output;
         readonly Loadout loadout = new Loadout();
         CharacterBody yuji;
+        /// <summary>The UI focus that "ui" sets, and the frames it waits (0: none waiting).</summary>
+        bool focus;
+        int focusIn;
 
         public Game(TextWriter output)
         {
@@ -89,13 +92,23 @@ namespace Example
                         Press(words[1], Int(words[2]));
                         break;
                     case "step":
-                        HostLoop.Step(Int(words[1]));
+                        Step(Int(words[1]));
                         break;
                     case "hit":
                         Hit(Int(words[1]));
                         break;
                     case "status":
                         Status();
+                        break;
+                    case "ui":
+                        focus = words[1] switch
+                        {
+                            "on" => true,
+                            "off" => false,
+                            _ => throw new FormatException("ui on or ui off")
+                        };
+                        focusIn = words.Length > 2 ? Int(words[2]) : 0;
+                        if (focusIn == 0) Focus();
                         break;
                     default:
                         throw new FormatException("unknown command");
@@ -191,7 +204,7 @@ namespace Example
             {
                 KeyCode key = (KeyCode)Enum.Parse(typeof(KeyCode), button, true);
                 HostLoop.SetKey(key, true);
-                HostLoop.Step(frames);
+                Step(frames);
                 HostLoop.SetKey(key, false);
                 return;
             }
@@ -199,10 +212,23 @@ namespace Example
             for (int i = 0; i < frames; i++)
             {
                 Push(bank, field, true);
-                HostLoop.Step();
+                Step(1);
             }
             Push(bank, field, false);
         }
+
+        /// <summary>Runs the frames one at a time; a waiting UI focus comes once its frames have run.</summary>
+        void Step(int frames)
+        {
+            for (int i = 0; i < frames; i++)
+            {
+                HostLoop.Step();
+                if (focusIn > 0 && --focusIn == 0) Focus();
+            }
+        }
+
+        /// <summary>The game's UI takes the keyboard, or gives it back, for the local player.</summary>
+        void Focus() => LocalUserManager.GetFirstLocalUser().isUIFocused = focus;
 
         static void Push(InputBankTest bank, FieldInfo field, bool down)
         {

@@ -1,6 +1,7 @@
 /*
  * Reads the configured keys for the side skills, the domain and the stance.
  */
+using RoR2;
 using UnityEngine;
 
 namespace GojoSatoruMod
@@ -8,8 +9,8 @@ namespace GojoSatoruMod
     /// <summary>Keyboard input for the keys in JujutsuConfig.</summary>
     internal static class JujutsuInput
     {
-        /// <summary>True while chat or a menu takes the keyboard; neither is tracked here, so always false.</summary>
-        internal static bool IsBlocked => false;
+        /// <summary>True while chat or a menu takes the keyboard: the first local user's UI is focused (with no local user, nothing is blocked).</summary>
+        internal static bool IsBlocked => LocalUserManager.GetFirstLocalUser()?.isUIFocused ?? false;
 
         internal static bool GetKey(KeyCode key) => !IsBlocked && Input.GetKey(key);
 

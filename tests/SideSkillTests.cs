@@ -195,6 +195,33 @@ namespace Tests
             Assert.IsType<GenericCharacterMain>(Body(beetle).state);
         }
 
+        [Fact]
+        public void WhileTheUIHasTheKeyboardAHeldBeamEndsAndASideKeyStartsNothing()
+        {
+            CharacterBody yuji = Yuji(0);
+            GenericSkill quake = Skill(yuji, "SideKick");
+            HostLoop.SetKey(KeyCode.F, true);
+            HostLoop.Step(30);
+            try
+            {
+                Host.Game.Run("ui on");
+                HostLoop.Step(13); // the frame the UI takes the keyboard, then the 0.22 s recovery
+                Assert.IsType<Idle>(Weapon(yuji).state);
+                HostLoop.SetKey(KeyCode.F, false);
+                float energy = Energy(yuji);
+                Host.Game.Press("G", 5);
+                Assert.IsType<Idle>(Weapon(yuji).state);
+                Assert.Equal(1, quake.stock);
+                Assert.True(Energy(yuji) >= energy);
+            }
+            finally
+            {
+                Host.Game.Run("ui off");
+            }
+            Host.Game.Press("G", 1);
+            Assert.Equal(0, quake.stock);
+        }
+
         CharacterBody Yuji(int sideKick)
         {
             Host.Game.Run("loadout SideKick " + sideKick);

@@ -17,7 +17,8 @@ namespace RoR2
     {
         /// <summary>
         /// Collects the content pack providers, runs each one's loading, generating and finalizing
-        /// to completion, merges their packs, builds the catalogs and creates the run.
+        /// to completion, merges their packs, builds the catalogs, creates the run and signs in the
+        /// local player.
         /// </summary>
         public static void Start()
         {
@@ -38,6 +39,7 @@ namespace RoR2
             SkillCatalog.allSkillDefs = merged.skillDefs.ToArray();
             SkillCatalog.allSkillFamilies = merged.skillFamilies.ToArray();
             if (!Run.instance) Run.instance = new GameObject("Run").AddComponent<Run>();
+            if (LocalUserManager.first == null) LocalUserManager.first = new LocalUser();
         }
 
         private static void Complete(IEnumerator routine)
@@ -109,6 +111,22 @@ namespace RoR2
         public static Run instance { get; internal set; }
 
         public int stageClearCount;
+    }
+
+    /// <summary>A player signed in on this machine.</summary>
+    public class LocalUser
+    {
+        /// <summary>True while chat or a menu has the keyboard; the host sets it.</summary>
+        public bool isUIFocused;
+    }
+
+    public static class LocalUserManager
+    {
+        // The host's one player, signed in when the game starts.
+        internal static LocalUser first;
+
+        /// <summary>The first signed-in player, or null when there is none.</summary>
+        public static LocalUser GetFirstLocalUser() => first;
     }
 
     /// <summary>The text of each token.</summary>
