@@ -112,6 +112,14 @@ namespace Tests
             Assert.True(near.corePosition.x > -39.9f);
             Assert.False(boss.master.aiComponents[0].enabled);
 
+            // Opened again while the boss is held, the room still counts its share: no elite fits.
+            yuji.GetComponents<GenericSkill>().Single(skill => skill.skillName == "SideDomain").AddOneStock();
+            Energy(yuji, 100f);
+            Host.Game.Press("T", 1);
+            HostLoop.Step(Cast);
+            Assert.True(boss.HasBuff(Buff("bdYujiDomainHeld")));
+            Assert.False(elite.HasBuff(Buff("bdYujiDomainHeld")));
+
             HostLoop.Step(400);
             Assert.All(new[] { boss, elite, near, far, outside }, b => Assert.True(b.master.aiComponents[0].enabled));
             Vector3 was = boss.corePosition;

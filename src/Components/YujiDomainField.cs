@@ -77,7 +77,9 @@ namespace GojoSatoruMod.Components
             // At rank 2 this gives 8 + 3 × 2 = 14: room for a boss (10) and an elite (3) plus one
             // plain body (1).
             capacity = BaseCapacity + CapacityPerRank * DomainDepth.Rank;
+            // Opening again while bodies are still held keeps their shares charged.
             spent = 0;
+            foreach (int weight in held.Values) spent += weight;
             // Starting at the interval makes the first server step after opening run Select at
             // once.
             selectionStopwatch = SelectionInterval;

@@ -246,7 +246,7 @@ namespace GojoSatoruMod.Content
             Plugin.Log.LogInfo($"  fist    : {StatText.Percent(1.15f)} + {StatText.Percent(0.65f)}");
             Plugin.Log.LogInfo($"  kick    : {StatText.Percent(6.8f)}, cooldown {StatText.Seconds(3f)}s");
             Plugin.Log.LogInfo($"  rush    : {StatText.Number(1f)} charges, {StatText.Seconds(7f)}s each, " +
-                $"{StatText.Percent(12f)} through {StatText.Metres(3f)}");
+                $"{StatText.Percent(12f)} through {StatText.Metres(20f)}");
             Plugin.Log.LogInfo($"  impact  : {StatText.Percent(7.5f)} across " +
                 $"{StatText.Metres(12f)} then {StatText.Percent(10.5f)} across " +
                 $"{StatText.Metres(16f)}, cost {StatText.Number(35f)}, " +

@@ -322,9 +322,8 @@ namespace GojoSatoruMod.States
                 // is set this stops, and the bounce velocity is left to the motor.
                 characterMotor.velocity = direction * Speed;
             }
-            // The sweep runs on the authority and also on the server, each instance with its own
-            // struck set.
-            if (isAuthority || NetworkServer.active) Sweep();
+            // The sweep runs on the authority alone, so its one struck set hits each body once.
+            if (isAuthority) Sweep();
             // The state ends on the authority after 0.4 s, whether or not he bounced.
             if (fixedAge >= Duration && isAuthority) outer.SetNextStateToMain();
         }

@@ -1,6 +1,6 @@
 /*
  * Four melee skill states for one character, each a timed sequence driven from FixedUpdate by
- * fixedAge. Effects and sounds play on every client, damage runs on the authority or the server,
+ * fixedAge. Effects and sounds play on every client, damage runs on the authority,
  * and stuns, bleeds and shakes run only on the server. The soul punch and the ground shockwave
  * each fire two timed hits guarded by one-shot flags, and the crossed cut fires once after its
  * wind-up. The blood beam moves from a gather phase to a held firing phase to a short recovery.
@@ -334,8 +334,8 @@ namespace GojoSatoruMod.States
             JujutsuSfxAssets.PlaySlashVariant(index, characterBody.corePosition, Lift);
 
             // The visuals and sound above run on every client; the hits below run only on the
-            // authority or the server.
-            if (!isAuthority && !NetworkServer.active)
+            // authority.
+            if (!isAuthority)
                 return;
 
             // One set is shared by all six sweeps, and its count afterwards decides whether
@@ -611,9 +611,10 @@ namespace GojoSatoruMod.States
             if (fixedAge >= nextTickAt)
             {
                 // The next pulse is scheduled from this one's due time, so the frames' rounding
-                // does not stretch the 0.1 s between pulses; each has a forward push of 160.
+                // does not stretch the 0.1 s between pulses; each has a forward push of 160 and
+                // is fired on the authority alone.
                 nextTickAt += TickInterval;
-                JujutsuDamageUtility.FireCapsule(gameObject, GetTeam(), start, end,
+                if (isAuthority) JujutsuDamageUtility.FireCapsule(gameObject, GetTeam(), start, end,
                     BeamRadius,
                     damageStat * TickDamage + HealthDamage(),
                     aimDirection * 160f, RollCrit(), TickInterval,
@@ -806,6 +807,7 @@ namespace GojoSatoruMod.States
         internal const float FirstRadius = 12f;
         internal const float SecondRadius = 16f;
         internal const float StunSeconds = 2.5f;
+        private const float EnergyBack = 12f;
 
         private const float WindUp = .34f;
         // Delay between the first and the second landing.
@@ -951,7 +953,7 @@ namespace GojoSatoruMod.States
             {
                 YujiVessel.Surface(characterBody);
                 characterBody.GetComponent<CursedEnergyController>()
-                    ?.RestoreFromMelee(FirstRadius);
+                    ?.RestoreFromMelee(EnergyBack);
             }
         }
 
