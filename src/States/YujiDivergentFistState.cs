@@ -14,7 +14,6 @@ using GojoSatoruMod.Content;
 using GojoSatoruMod.Visuals;
 using RoR2;
 using UnityEngine;
-using UnityEngine.Networking;
 
 namespace GojoSatoruMod.States
 {
