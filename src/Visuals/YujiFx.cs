@@ -1350,7 +1350,7 @@ namespace GojoSatoruMod.Visuals
                 draw(0f);
 
                 // Ash motes along the cut at staggered times.
-                JujutsuFxSequenceRunner run = JujutsuFxSequence.Run(0.62f).While(draw);
+                JujutsuFxSequenceRunner run = JujutsuFxSequence.Run(SnipLife).While(draw);
 
                 // The run check stops the loop when no runner was made. For i of -1, 0 and 1 the
                 // bursts fire at 0.155, 0.31 and 0.465, at offsets of ±0.55 half along the first
@@ -1360,7 +1360,7 @@ namespace GojoSatoruMod.Visuals
                     Vector3 side = centre + aFirst * (half * 0.55f * i)
                         + up * (travel * 0.32f * i);
 
-                    run.At(0.62f * (0.5f + i * 0.25f), delegate
+                    run.At(SnipSweep * (0.5f + i * 0.25f), delegate
                     {
                         JujutsuMotes.Burst(side, Vector3.up, Ink, thickness * 0.45f,
                             JujutsuMoteKind.Ash, 4);
@@ -1387,9 +1387,9 @@ namespace GojoSatoruMod.Visuals
                 Face = face,
                 Lead = lead,
                 Marks = Shape("YujiScissorsMarks", from, Quaternion.identity,
-                    SnipPaper, 1f, true, DashMark, 0.62f),
+                    SnipPaper, 1f, true, DashMark, SnipLife),
                 Seam = Shape("YujiScissorsSeam", from, Quaternion.identity,
-                    SnipPaper, 1f, true, CutMark, 0.62f),
+                    SnipPaper, 1f, true, CutMark, SnipLife),
                 Upper = Silhouette("YujiScissorsUpper", ScissorHalf),
                 Lower = Silhouette("YujiScissorsLower", ScissorHalf)
             };
@@ -1403,7 +1403,7 @@ namespace GojoSatoruMod.Visuals
                 GameObject rigItem = new GameObject("YujiScissors");
                 rigItem.transform.SetPositionAndRotation(from,
                     Quaternion.LookRotation(face, Vector3.Cross(face, run)));
-                UnityEngine.Object.Destroy(rigItem, 0.62f);
+                UnityEngine.Object.Destroy(rigItem, SnipLife);
                 strokes.Rig = rigItem.transform;
 
                 if (strokes.Upper != null)
@@ -1431,7 +1431,7 @@ namespace GojoSatoruMod.Visuals
             // The stroke moves within Lead..Lead+0.62 and settles after that; for the second
             // stroke that is 0.11..0.73, then 0.73..1.
             float open = snip.Lead;
-            float close = snip.Lead + 0.62f;
+            float close = snip.Lead + SnipSweep;
             float moving = JujutsuEase.InOut(JujutsuEase.Window(t, open, close));
             float settle = JujutsuEase.Window(t, close, 1f);
             float fade = JujutsuEase.Snap(t, close);
@@ -1504,8 +1504,8 @@ namespace GojoSatoruMod.Visuals
             }
 
             // The blades open and shut as they travel.
-            float opening = Mathf.Abs(Mathf.Cos(moving * Mathf.PI * 4f));
-            float gap = Mathf.Lerp(4f, SnipOpen, opening);
+            float opening = Mathf.Abs(Mathf.Cos(moving * Mathf.PI * SnipCount));
+            float gap = Mathf.Lerp(SnipShut, SnipOpen, opening);
             float shut = 1f - JujutsuEase.InQuad(settle);
 
             Half(snip.Upper, gap, blades, 1f, shut);
