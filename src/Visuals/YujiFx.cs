@@ -1075,9 +1075,9 @@ namespace GojoSatoruMod.Visuals
             rimmed = Mathf.Clamp01(Mathf.Max(inside, rimmed));
             // Grey runs from 255 when inside is 0 down to 8 when inside is 1. So (1, any) gives
             // (8,8,8,255), and (0, 0.4) gives a light pixel (255,255,255,102).
-            byte mass = (byte)Mathf.RoundToInt(
+            byte grey = (byte)Mathf.RoundToInt(
                 Mathf.Lerp(1f, 0.03f, inside) * 255f);
-            return new Color32(mass, mass, mass,
+            return new Color32(grey, grey, grey,
                 (byte)Mathf.RoundToInt(rimmed * 255f));
         }
 
@@ -1183,15 +1183,15 @@ namespace GojoSatoruMod.Visuals
                 Mathf.Sqrt(px * px + py * py);
 
             // Shank from the pivot toward the handle.
-            float hoop = 0.072f - Segment(px, py, 0f, 0f, -0.48f, -0.33f);
+            float shank = 0.072f - Segment(px, py, 0f, 0f, -0.48f, -0.33f);
 
             // Handle loop.
-            float bar = 0.068f -
+            float loop = 0.068f -
                 Mathf.Abs(Distance(px, py, -0.64f, -0.44f) - 0.215f);
 
             // The max of the signed terms joins the four shapes into one outline.
             float alpha = Mathf.Max(Mathf.Max(stem, ring),
-                Mathf.Max(hoop, bar));
+                Mathf.Max(shank, loop));
 
             // Scaling by 58 makes the core saturate once a pixel is about 0.017 inside the shape.
             // The extra 0.016 extends a light rim just outside it: an edge pixel at alpha 0 gets
@@ -1380,7 +1380,7 @@ namespace GojoSatoruMod.Visuals
         {
             // Each stroke makes its own marks, seam and two blade quads; any of them may be null
             // under budget or capability limits.
-            Snip strokes = new Snip
+            Snip stroke = new Snip
             {
                 From = from,
                 Run = run,
@@ -1395,7 +1395,7 @@ namespace GojoSatoruMod.Visuals
             };
 
             // One rig carries both blades.
-            if (strokes.Upper != null || strokes.Lower != null)
+            if (stroke.Upper != null || stroke.Lower != null)
             {
                 // The rig is made only when at least one blade exists. Its forward is face and its
                 // up is face crossed with run, and its 0.62 s timer also removes the blades
@@ -1404,20 +1404,20 @@ namespace GojoSatoruMod.Visuals
                 rigItem.transform.SetPositionAndRotation(from,
                     Quaternion.LookRotation(face, Vector3.Cross(face, run)));
                 UnityEngine.Object.Destroy(rigItem, SnipLife);
-                strokes.Rig = rigItem.transform;
+                stroke.Rig = rigItem.transform;
 
-                if (strokes.Upper != null)
+                if (stroke.Upper != null)
                 {
-                    strokes.Upper.Under(strokes.Rig);
+                    stroke.Upper.Under(stroke.Rig);
                 }
 
-                if (strokes.Lower != null)
+                if (stroke.Lower != null)
                 {
-                    strokes.Lower.Under(strokes.Rig);
+                    stroke.Lower.Under(stroke.Rig);
                 }
             }
 
-            return strokes;
+            return stroke;
         }
 
         private static void Advance(Snip snip, float t, float length,
@@ -1553,10 +1553,10 @@ namespace GojoSatoruMod.Visuals
                 return;
             }
 
-            Transform edge = piece.Item.transform;
+            Transform blade = piece.Item.transform;
             // Rotates about the quad's local z, which lies along the rig's forward, the face axis.
-            edge.localRotation = Quaternion.Euler(0f, 0f, degrees);
-            edge.localScale = new Vector3(size, size * mirror, size);
+            blade.localRotation = Quaternion.Euler(0f, 0f, degrees);
+            blade.localScale = new Vector3(size, size * mirror, size);
             piece.Fade(alpha);
         }
 
