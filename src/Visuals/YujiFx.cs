@@ -810,15 +810,15 @@ namespace GojoSatoruMod.Visuals
 
                 Action<float> draw = delegate(float t)
                 {
-                    float reach = JujutsuEase.OutExpo(t);
+                    float spread = JujutsuEase.OutExpo(t);
 
                     // The front travels from 0.12 radius to the full radius while the band width
                     // narrows from 0.26 to 0.05 radius.
-                    follow.Reach = radius * Mathf.Lerp(0.12f, 1f, reach);
+                    follow.Reach = radius * Mathf.Lerp(0.12f, 1f, spread);
                     follow.Lift = 0.14f;
 
                     float width = radius * Mathf.Lerp(0.26f, 0.05f,
-                        JujutsuEase.OutCubic(reach));
+                        JujutsuEase.OutCubic(spread));
                     float alpha = JujutsuEase.Snap(t, 0.12f);
 
                     // Crest leads, body follows under it, shadow dust
@@ -1615,10 +1615,10 @@ namespace GojoSatoruMod.Visuals
         // A normalized direction, or up when the input is degenerate.
         private static Vector3 Steady(Vector3 aim)
         {
-            float length = aim.sqrMagnitude;
+            float sqrLength = aim.sqrMagnitude;
 
             // The negated bounds send NaN, near-zero and overflowing lengths alike to straight up.
-            if (!(length > 1e-6f) || !(length < 1e12f))
+            if (!(sqrLength > 1e-6f) || !(sqrLength < 1e12f))
             {
                 return Vector3.up;
             }
@@ -2094,7 +2094,7 @@ namespace GojoSatoruMod.Visuals
 
             private void LateUpdate()
             {
-                float telltale = JujutsuEase.FlickerScaled(
+                float flicker = JujutsuEase.FlickerScaled(
                     Time.time, 0.7f, ScreenFull);
 
                 // A short punch in size after Snap.
@@ -2104,21 +2104,21 @@ namespace GojoSatoruMod.Visuals
                 if (core != null)
                 {
                     core.Size(radius * 1.5f * punch);
-                    core.Fade(telltale);
+                    core.Fade(flicker);
                 }
 
                 if (body != null)
                 {
                     body.Size(radius * 2.6f * punch);
-                    body.Fade(telltale * 0.9f);
+                    body.Fade(flicker * 0.9f);
                 }
 
                 if (haze != null)
                 {
                     haze.Size(radius * 4.4f * punch);
                     // The haze alpha moves against the flicker: when the core brightens the haze
-                    // dims. A telltale of 1 gives 0.385, and 0.5 gives 0.66.
-                    haze.Fade((1.7f - telltale) * 0.55f);
+                    // dims. A flicker of 1 gives 0.385, and 0.5 gives 0.66.
+                    haze.Fade((1.7f - flicker) * 0.55f);
                 }
             }
 
