@@ -2095,7 +2095,7 @@ namespace GojoSatoruMod.Visuals
             private void LateUpdate()
             {
                 float flicker = JujutsuEase.FlickerScaled(
-                    Time.time, 0.7f, ScreenFull);
+                    Time.time, 0.7f, 14f);
 
                 // A short punch in size after Snap.
                 float punch = 1f + 2.2f * JujutsuEase.Snap(
