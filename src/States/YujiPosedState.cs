@@ -40,7 +40,7 @@ namespace GojoSatoruMod.States
         /// Timeline: the body blow lands at 0.26 s, the soul blow at 0.60 s, and the state ends at
         /// 0.84 s.
         /// </summary>
-        private const float Duration = .24f + .36f + .24f;
+        private const float Duration = WindUp + SoulDelay + Recovery;
         // A fixed point an arm's-length ahead, always in front of the body.
         private const float HitForward = 2.1f;
         private const float ApproachSpeed = 3.2f;
