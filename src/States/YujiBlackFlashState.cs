@@ -77,8 +77,8 @@ namespace GojoSatoruMod.States
             }
 
             // The gather plays during the windup.
-            if (JujutsuBones.TryFindHands(characterBody, out var hands, out _))
-                YujiFx.Gather(hands, YujiFx.FlashEdge,
+            if (JujutsuBones.TryFindHands(characterBody, out var left, out _))
+                YujiFx.Gather(left, YujiFx.FlashEdge,
                     JujutsuFxScale.Of(characterBody, 0.42f), WindUp);
         }
 

@@ -72,9 +72,9 @@ namespace GojoSatoruMod.States
 
             JujutsuSfxAssets.PlayMeleeLight(characterBody.corePosition);
 
-            if (JujutsuBones.TryFindHands(characterBody, out var wrist, out var fist))
+            if (JujutsuBones.TryFindHands(characterBody, out var left, out var right))
             {
-                YujiFx.Gather(fist, YujiLanguage.Colour,
+                YujiFx.Gather(right, YujiLanguage.Colour,
                     JujutsuFxScale.Of(characterBody, 0.36f), WindUp);
             }
         }
@@ -249,9 +249,9 @@ namespace GojoSatoruMod.States
 
             JujutsuSfxAssets.PlayHeavyWhoosh(characterBody.corePosition, 0.6f);
 
-            if (JujutsuBones.TryFindHands(characterBody, out var wrist, out var hand))
+            if (JujutsuBones.TryFindHands(characterBody, out var left, out var right))
             {
-                YujiFx.Gather(hand, YujiLanguage.Colour, JujutsuFxScale.Of(characterBody, 0.34f), WindUp);
+                YujiFx.Gather(right, YujiLanguage.Colour, JujutsuFxScale.Of(characterBody, 0.34f), WindUp);
             }
         }
 
