@@ -319,7 +319,7 @@ namespace GojoSatoruMod.States
             // built.
             Vector3 level = Vector3.Cross(Vector3.up, forward).normalized;
             // The centre of the cross, where both edges meet.
-            Vector3 rise = cutOrigin + forward * depth + Vector3.up * lift;
+            Vector3 crossCentre = cutOrigin + forward * depth + Vector3.up * lift;
 
             // Two edges, mirrored about the horizontal.
             Vector3 upper = (level + Vector3.up * Tilt).normalized;
@@ -328,7 +328,7 @@ namespace GojoSatoruMod.States
             // √(1 + 0.38²) ≈ 6.42.
             float arm = HalfWidth * Mathf.Sqrt(1f + Tilt * Tilt);
 
-            YujiFx.Scissors(rise, forward, upper, lower, YujiLanguage.Colour, arm, Thickness,
+            YujiFx.Scissors(crossCentre, forward, upper, lower, YujiLanguage.Colour, arm, Thickness,
                 Depth, JujutsuFxScale.Weight(Coefficient));
 
             JujutsuSfxAssets.PlaySlashVariant(index, characterBody.corePosition, Lift);
@@ -344,9 +344,9 @@ namespace GojoSatoruMod.States
             Vector3 force = forward * Force;
             for (int layer = 0; layer < SliceCount; layer++)
             {
-                // Three slices through the cross along forward, at -2.5, 0 and +2.5 from rise,
+                // Three slices through the cross along forward, at -2.5, 0 and +2.5 from crossCentre,
                 // give the cut depth as well as width.
-                Vector3 centre = rise + forward * Mathf.Lerp(-MinReach, MinReach, layer / (SliceCount - 1f));
+                Vector3 centre = crossCentre + forward * Mathf.Lerp(-MinReach, MinReach, layer / (SliceCount - 1f));
                 Sweep(centre, upper, arm, force, struck);
                 Sweep(centre, lower, arm, force, struck);
             }
@@ -354,7 +354,7 @@ namespace GojoSatoruMod.States
             // Energy comes back once per cast, and only when something was hit.
             if (struck.Count > 0)
             {
-                JujutsuSfxAssets.PlayMeleeHeavy(rise);
+                JujutsuSfxAssets.PlayMeleeHeavy(crossCentre);
                 characterBody.GetComponent<CursedEnergyController>()
                     ?.RestoreFromMelee(EnergyBack);
             }
