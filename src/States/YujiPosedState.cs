@@ -331,7 +331,7 @@ namespace GojoSatoruMod.States
             YujiFx.Scissors(crossCentre, forward, upper, lower, YujiLanguage.Colour, arm, Thickness,
                 Depth, JujutsuFxScale.Weight(Coefficient));
 
-            JujutsuSfxAssets.PlaySlashVariant(index, characterBody.corePosition, Lift);
+            JujutsuSfxAssets.PlaySlashVariant(index, characterBody.corePosition, .55f);
 
             // The visuals and sound above run on every client; the hits below run only on the
             // authority.
