@@ -65,12 +65,12 @@ namespace GojoSatoruMod.States
                 // The blow lands 2.2 units ahead, or 4.18 with lent hands.
                 var point = characterBody.corePosition + horizontal * 2.2f
                     * (lentHands ? 1.9f : 1f);
-                var lengthen = lentHands ? 1.55f : 1f;
+                var widen = lentHands ? 1.55f : 1f;
                 var weight = lentHands ? 1.3f : 1f;
                 if (JujutsuConfig.DrawBasicAttackEffects)
                     JujutsuImpact.Strike(point, horizontal,
                         lentHands ? YujiSukunaHands.Cursed : YujiLanguage.Colour,
-                        JujutsuFxScale.Of(characterBody, 1.4f * lengthen),
+                        JujutsuFxScale.Of(characterBody, 1.4f * widen),
                         JujutsuFxScale.Weight(Coefficient * weight));
                 else JujutsuFxShake.Directional(point, horizontal,
                     JujutsuFxScale.Weight(Coefficient * weight));
@@ -82,7 +82,7 @@ namespace GojoSatoruMod.States
                     // The radius is 3.6, or 5.58 with lent hands. The force is 1700 along the flat
                     // aim and 3200 upward, which makes up the launch.
                     int hits = GojoMeleeAttackUtility.Fire(gameObject, characterBody,
-                        GetTeam(), point, 3.6f * lengthen,
+                        GetTeam(), point, 3.6f * widen,
                         damageStat * Coefficient * weight * flash.Multiplier,
                         horizontal * 1700f + Vector3.up * 3200f,
                         RollCrit() || flash.Landed, DamageTypeCombo.GenericSecondary);
@@ -93,12 +93,12 @@ namespace GojoSatoruMod.States
                             BlackFlash.Land(point,
                                 "Yuji", true);
                             YujiFx.Flash(characterBody, point, horizontal,
-                                JujutsuFxScale.Of(characterBody, 0.9f * lengthen));
+                                JujutsuFxScale.Of(characterBody, 0.9f * widen));
                         }
                         JujutsuSfxAssets.PlayMeleeHeavy(point);
                         JujutsuMotes.Burst(point, Vector3.up,
                             lentHands ? YujiSukunaHands.Cursed : YujiLanguage.Colour,
-                            JujutsuFxScale.Of(characterBody, 2f * lengthen));
+                            JujutsuFxScale.Of(characterBody, 2f * widen));
                         // Kicks with lent hands refund no energy.
                         if (!lentHands)
                             characterBody.GetComponent<CursedEnergyController>()?.RestoreFromMelee(12f);
