@@ -104,15 +104,15 @@ namespace GojoSatoruMod.States
 
         private void Seal()
         {
-            Vector3 sealed0 = characterBody.corePosition;
-            Open(sealed0);
-            DomainBarrierVisual.SpawnSeal(sealed0, SealColour, SealRadius, GojoTechniqueStyle.Yuji);
+            Vector3 centre = characterBody.corePosition;
+            Open(centre);
+            DomainBarrierVisual.SpawnSeal(centre, SealColour, SealRadius, GojoTechniqueStyle.Yuji);
             int rank = DomainDepth.Rank;
             // Rank picks a tier: 6 or more gives 2, 2 to 5 gives 1, and below 2 gives 0, so rank 3
             // gives 1.
             YujiVessel.Surface(characterBody, rank >= TopTierRank ? 2
                 : rank >= SecondTierRank ? 1 : 0);
-            JujutsuSfxAssets.PlayMeleeHeavy(sealed0);
+            JujutsuSfxAssets.PlayMeleeHeavy(centre);
         }
 
         private void LockMovement()

@@ -92,15 +92,15 @@ namespace GojoSatoruMod.States
 
         void Open()
         {
-            var caster = characterBody.corePosition;
-            characterBody.GetComponent<YujiDomainField>()?.Activate(caster);
-            DomainBarrierVisual.SpawnSeal(caster, YujiDomainField.Colour, 26f, GojoTechniqueStyle.Sukuna);
+            var centre = characterBody.corePosition;
+            characterBody.GetComponent<YujiDomainField>()?.Activate(centre);
+            DomainBarrierVisual.SpawnSeal(centre, YujiDomainField.Colour, 26f, GojoTechniqueStyle.Sukuna);
             // The reinforced body surfaces in three bands by domain rank.
             var rank = DomainDepth.Rank;
             // Rank 6 or above gives band 2, ranks 2 to 5 give band 1, and anything lower gives
             // band 0; for example, rank 4 gives 1.
             YujiVessel.Surface(characterBody, rank >= 6 ? 2 : rank >= 2 ? 1 : 0);
-            JujutsuSfxAssets.PlayMeleeHeavy(caster);
+            JujutsuSfxAssets.PlayMeleeHeavy(centre);
         }
 
         void LockMovement()
