@@ -96,7 +96,7 @@ namespace GojoSatoruMod.States
                 Seal();
             }
             // Only the authority picks the next state.
-            if (fixedAge >= CastDuration + 0.4f && isAuthority)
+            if (fixedAge >= CastDuration + Settle && isAuthority)
             {
                 outer.SetNextStateToMain();
             }
