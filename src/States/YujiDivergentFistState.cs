@@ -197,12 +197,11 @@ namespace GojoSatoruMod.States
             // FixedUpdate play on every instance.
             if (!isAuthority) return;
             var landed = flash.Landed;
-            var multiplier = flash.Multiplier;
             var horizontal = Vector3.ProjectOnPlane(aimDirection, Vector3.up).normalized;
             // Damage is damageStat × coefficient × the prepared multiplier, and a landed flash
             // forces the crit. RollCrit is evaluated even when the flash has landed.
             int hits = GojoMeleeAttackUtility.Fire(gameObject, characterBody, GetTeam(),
-                point, radius, damageStat * coefficient * multiplier,
+                point, radius, damageStat * coefficient * flash.Multiplier,
                 horizontal * force + Vector3.up * (force * 0.18f),
                 RollCrit() || landed, damageType);
             if (hits > 0)
