@@ -108,7 +108,7 @@ namespace GojoSatoruMod.Visuals
                 // Trails are children of the hand, so a world distance is divided by the hand's x
                 // scale to get a local one. Example: palm 0.09 and scale 2 give a local radius of
                 // 0.0225, which is 0.045 m in the world.
-                float radius = handScale > 0.0001f ? palm * 0.5f / handScale : palm * 0.5f;
+                float radius = handScale > 0.0001f ? palm * AlongPalm / handScale : palm * AlongPalm;
                 // Puts the trails halfway from the wrist bone toward the knuckle, in the hand's
                 // local space.
                 Vector3 offset = PalmDirection(bone) * radius;
