@@ -298,8 +298,8 @@ namespace GojoSatoruMod.Visuals
         {
             // Also false when the buff definition itself is missing, so nothing is ever built
             // then.
-            bool give = body && YujiBuffs.Flow && body.HasBuff(YujiBuffs.Flow);
-            if (!give)
+            bool hasFlow = body && YujiBuffs.Flow && body.HasBuff(YujiBuffs.Flow);
+            if (!hasFlow)
             {
                 Show(false);
                 return;
@@ -336,26 +336,26 @@ namespace GojoSatoruMod.Visuals
 
         private bool Build()
         {
-            Transform a;
-            Transform b;
+            Transform leftHand;
+            Transform rightHand;
             // The palm is measured on the first hand only and the same span is used for both.
-            if (!JujutsuBones.TryFindHands(body, out a, out b))
+            if (!JujutsuBones.TryFindHands(body, out leftHand, out rightHand))
             {
                 return false;
             }
-            float span = MeasurePalm(a);
-            left = Palm.Build(a, span);
-            right = Palm.Build(b, span);
+            float span = MeasurePalm(leftHand);
+            left = Palm.Build(leftHand, span);
+            right = Palm.Build(rightHand, span);
             if (!reported)
             {
                 reported = true;
-                Transform knuckle = Knuckle(a);
+                Transform knuckle = Knuckle(leftHand);
                 Plugin.Log.LogInfo(
                     $"Yuji flow trail: palm measured at {span:0.000} m from " +
-                    $"'{a.name}' to '{(knuckle ? knuckle.name : "nothing")}', three layers " +
+                    $"'{leftHand.name}' to '{(knuckle ? knuckle.name : "nothing")}', three layers " +
                     $"up to {span * TrailWidthOfPalm[2]:0.000} m wide hung " +
                     $"{span * AlongPalm:0.000} m along it at " +
-                    $"{PalmDirection(a)} in the bone's space.");
+                    $"{PalmDirection(leftHand)} in the bone's space.");
             }
             // False if either bone was missing. Update then skips showing and retries next frame.
             return Standing(left) && Standing(right);
