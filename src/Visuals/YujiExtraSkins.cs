@@ -776,12 +776,12 @@ namespace GojoSatoruMod.Visuals
                     reader.ReadString();
                     part.Texture = reader.ReadString();
                     part.IsCutout = reader.ReadBoolean();
-                    int vertices = reader.ReadInt32();
-                    part.Vertices = new Vector3[vertices];
-                    part.Normals = new Vector3[vertices];
-                    part.Uvs = new Vector2[vertices];
-                    part.Weights = new BoneWeight[vertices];
-                    for (int index = 0; index < vertices; index++)
+                    int vertexCount = reader.ReadInt32();
+                    part.Vertices = new Vector3[vertexCount];
+                    part.Normals = new Vector3[vertexCount];
+                    part.Uvs = new Vector2[vertexCount];
+                    part.Weights = new BoneWeight[vertexCount];
+                    for (int index = 0; index < vertexCount; index++)
                     {
                         part.Vertices[index] = ReadVector3(reader);
                         part.Normals[index] = ReadVector3(reader);
