@@ -68,24 +68,24 @@ namespace GojoSatoruMod.Visuals
         /// </summary>
         private static Color32 ShadeShell(float u, float v)
         {
-            float stair = Step(0.32f, 0.38f, u);
-            float membrane = Step(0.47f, 0.53f, u);
+            float rim = Step(0.32f, 0.38f, u);
+            float ink = Step(0.47f, 0.53f, u);
             // Scales the fill from 0.9 at v = 0 up to 1.1 at v = 1.
-            float across = 0.9f + 0.2f * v;
+            float fillScale = 0.9f + 0.2f * v;
             Color colour = Color.Lerp(new Color(
-                YujiFlowGlow.ShellFill.r * across, YujiFlowGlow.ShellFill.g * across, YujiFlowGlow.ShellFill.b * across, 1f),
-                YujiFlowGlow.ShellRim, stair);
-            colour = Color.Lerp(colour, YujiFlowGlow.ShellInk, membrane);
-            float alpha = 0.3f * (1f - stair) + 0.62f * stair;
-            alpha = alpha * (1f - membrane) + 0.86f * membrane;
+                YujiFlowGlow.ShellFill.r * fillScale, YujiFlowGlow.ShellFill.g * fillScale, YujiFlowGlow.ShellFill.b * fillScale, 1f),
+                YujiFlowGlow.ShellRim, rim);
+            colour = Color.Lerp(colour, YujiFlowGlow.ShellInk, ink);
+            float alpha = 0.3f * (1f - rim) + 0.62f * rim;
+            alpha = alpha * (1f - ink) + 0.86f * ink;
             return new Color(Mathf.Clamp01(colour.r), Mathf.Clamp01(colour.g), Mathf.Clamp01(colour.b),
                 Mathf.Clamp01(alpha));
         }
 
         private static Color32 ShadeInk(float u, float v)
         {
-            // v1 is the distance from the centre line: 0 at v = 0.5 and 1 at either edge.
-            float v1 = Mathf.Abs(v - 0.5f) * 2f;
+            // fromCentre is the distance from the centre line: 0 at v = 0.5 and 1 at either edge.
+            float fromCentre = Mathf.Abs(v - 0.5f) * 2f;
             // Wavy edge that narrows toward u = 1, where the 1 − 0.4u² factor shrinks it to 60%.
             float boundary = (0.9f
                               + 0.06f * Mathf.Sin(u * 5f + 1f)
@@ -93,12 +93,12 @@ namespace GojoSatoruMod.Visuals
                              * (1f - 0.4f * u * u);
             // From and to are reversed, so this is 1 inside the boundary and falls to 0 across the
             // last 0.05 before it.
-            float holds = Step(boundary, boundary - 0.05f, v1);
-            float rim = Step(boundary - 0.22f - 0.04f, boundary - 0.22f + 0.04f, v1);
+            float inside = Step(boundary, boundary - 0.05f, fromCentre);
+            float rim = Step(boundary - 0.22f - 0.04f, boundary - 0.22f + 0.04f, fromCentre);
             float tip = Step(0.25f, 0.6f, u);
             Color colour = Color.Lerp(Color.Lerp(YujiFlowGlow.ShellFill, YujiFlowGlow.TongueInk, tip), YujiFlowGlow.ShellRim, rim);
             float alpha = (0.55f * (1f - tip) + 0.88f * tip) * (1f - rim) + 0.92f * rim;
-            alpha *= holds;
+            alpha *= inside;
             // Fades in over the first tenth of u and out over the last 0.14.
             alpha *= Step(0f, 0.1f, u) * (1f - Step(0.86f, 1f, u));
             return new Color(Mathf.Clamp01(colour.r), Mathf.Clamp01(colour.g), Mathf.Clamp01(colour.b),
@@ -107,15 +107,15 @@ namespace GojoSatoruMod.Visuals
 
         private static Color32 ShadeSmear(float u, float v)
         {
-            float v1 = Mathf.Abs(v - 0.5f) * 2f;
-            // Reversed band: 1 for v1 below 0.9 and 0 beyond 0.94, which trims the outer edge.
-            float shell = Step(0.94f, 0.9f, v1);
-            float ink = Step(0.83000004f, 0.89f, v1);
-            float rim = Step(0.64f, 0.72f, v1);
+            float fromCentre = Mathf.Abs(v - 0.5f) * 2f;
+            // Reversed band: 1 for fromCentre below 0.9 and 0 beyond 0.94, which trims the outer edge.
+            float shell = Step(0.94f, 0.9f, fromCentre);
+            float ink = Step(0.83000004f, 0.89f, fromCentre);
+            float rim = Step(0.64f, 0.72f, fromCentre);
             Color colour = Color.Lerp(YujiFlowGlow.ShellFill, YujiFlowGlow.ShellRim, rim);
             colour = Color.Lerp(colour, YujiFlowGlow.ShellInk, ink);
-            // Two thin bright lines at v1 = 0.22 and 0.48, held back inside the rim band.
-            float split = Gauss(v1 - 0.22f) + Gauss(v1 - 0.48f);
+            // Two thin bright lines at fromCentre = 0.22 and 0.48, held back inside the rim band.
+            float split = Gauss(fromCentre - 0.22f) + Gauss(fromCentre - 0.48f);
             split *= (1f - rim) * 0.55f;
             colour = Color.Lerp(colour, YujiFlowGlow.ShellRim, split);
             float alpha = 0.34f * (1f - rim) + 0.62f * rim;
