@@ -104,13 +104,13 @@ namespace GojoSatoruMod.Visuals
             uvs = new List<Vector2>(total);
             // The lists are filled with placeholder entries so Ring and Normals can assign by
             // index; every vertex colour stays white.
-            Color[] corners = new Color[total];
+            Color[] colors = new Color[total];
             for (int i = 0; i < total; i++)
             {
                 vertices.Add(Vector3.zero);
                 normals.Add(Vector3.up);
                 uvs.Add(Vector2.zero);
-                corners[i] = Color.white;
+                colors[i] = Color.white;
             }
             int[] faces = new int[(rows - 1) * perRow * 6];
             int indexCursor = 0;
@@ -138,7 +138,7 @@ namespace GojoSatoruMod.Visuals
             mesh.SetVertices(vertices);
             mesh.SetNormals(normals);
             mesh.SetUVs(0, uvs);
-            mesh.colors = corners;
+            mesh.colors = colors;
             mesh.triangles = faces;
             VertexCount = total;
             TriangleCount = faces.Length / 3;
@@ -287,10 +287,10 @@ namespace GojoSatoruMod.Visuals
                 if (camera)
                 {
                     Vector3 view = eye - vertices[i];
-                    float distance = view.sqrMagnitude;
-                    if (distance > 1e-12f)
+                    float sqrDistance = view.sqrMagnitude;
+                    if (sqrDistance > 1e-12f)
                     {
-                        view /= Mathf.Sqrt(distance);
+                        view /= Mathf.Sqrt(sqrDistance);
                         // The absolute value gives faces turned away from the camera the same rim
                         // as faces turned toward it.
                         rim = 1f - Mathf.Abs(Vector3.Dot(normals[i], view));
