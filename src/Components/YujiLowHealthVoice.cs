@@ -12,9 +12,9 @@ namespace GojoSatoruMod.Components
 {
     internal sealed class YujiLowHealthVoice : MonoBehaviour
     {
-        private const float Speaks = 0.3f;
-        private const float Rearms = 0.55f;
-        private const float Quiet = 30f;
+        private const float SpeakBelow = 0.3f;
+        private const float RearmAt = 0.55f;
+        private const float QuietSeconds = 30f;
 
         private CharacterBody body;
         private bool armed = true;
@@ -36,16 +36,16 @@ namespace GojoSatoruMod.Components
             if (body == null || body.healthComponent == null || !body.healthComponent.alive || !body.isPlayerControlled || !body.hasEffectiveAuthority) return;
 
             float fraction = body.healthComponent.combinedHealthFraction;
-            if (fraction >= Rearms)
+            if (fraction >= RearmAt)
             {
                 armed = true;
                 return;
             }
 
-            if (!armed || fraction >= Speaks || Time.realtimeSinceStartup < nextAllowed) return;
+            if (!armed || fraction >= SpeakBelow || Time.realtimeSinceStartup < nextAllowed) return;
 
             armed = false;
-            nextAllowed = Time.realtimeSinceStartup + Quiet;
+            nextAllowed = Time.realtimeSinceStartup + QuietSeconds;
             YujiAssets.PlayLowHealthVoice(body.corePosition);
         }
     }
