@@ -19,7 +19,7 @@ namespace GojoSatoruMod.Components
         [SerializeField] private GenericSkill kickSkill;
         [SerializeField] private GenericSkill domainSkill;
 
-        private bool wasHeld;
+        private bool wasReachHeld;
         private bool wasKickHeld;
         private bool wasDomainHeld;
 
@@ -58,11 +58,11 @@ namespace GojoSatoruMod.Components
             var body = GetComponent<CharacterBody>();
             if (body == null || !body.isPlayerControlled || !body.hasEffectiveAuthority) return;
 
-            bool held = JujutsuInput.GetKey(JujutsuConfig.SideSkill1Key.Value);
-            if (ShouldFire(reachSkill, held, wasHeld)) reachSkill.ExecuteIfReady();
+            bool reachHeld = JujutsuInput.GetKey(JujutsuConfig.SideSkill1Key.Value);
+            if (ShouldFire(reachSkill, reachHeld, wasReachHeld)) reachSkill.ExecuteIfReady();
             // Stored after the check, so the next frame compares against this frame's key state to
             // find a fresh press.
-            wasHeld = held;
+            wasReachHeld = reachHeld;
 
             bool kickHeld = JujutsuInput.GetKey(JujutsuConfig.SideSkill2Key.Value);
             if (ShouldFire(kickSkill, kickHeld, wasKickHeld)) kickSkill.ExecuteIfReady();
