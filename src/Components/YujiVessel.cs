@@ -4,8 +4,8 @@
  * buff, and heals by the tier's share for each credited hit. Kills by the body refresh the window,
  * and Surface sets a tier directly. Initialize must run once to install two static hooks. The
  * RecalculateStats hook adds the tier's armour and flow speeds. The TakeDamage hook rejects one
- * heavy hit at the top tier. `active` counts enabled components so both hooks skip their work when
- * none exist.
+ * heavy hit at the top tier. `enabledCount` counts enabled components so both hooks skip their work
+ * when none exist.
  */
 using GojoSatoruMod.Content;
 using GojoSatoruMod.Visuals;
@@ -32,7 +32,7 @@ namespace GojoSatoruMod.Components
         /// Raised in OnEnable and lowered in OnDisable; the static hooks read it to skip the
         /// component lookup when it is zero.
         /// </summary>
-        private static int active;
+        private static int enabledCount;
 
         private CharacterBody body;
         private int tier;
@@ -70,13 +70,13 @@ namespace GojoSatoruMod.Components
 
         private void OnEnable()
         {
-            active++;
+            enabledCount++;
             GlobalEventManager.onCharacterDeathGlobal += OnCharacterDeath;
         }
 
         private void OnDisable()
         {
-            active--;
+            enabledCount--;
             GlobalEventManager.onCharacterDeathGlobal -= OnCharacterDeath;
             tier = 0;
             // Disabling ends any streak at once, so a re-enabled component starts fresh.
@@ -192,14 +192,14 @@ namespace GojoSatoruMod.Components
         {
             // The original runs first so these bonuses are added on top of freshly computed stats.
             orig(self);
-            if (active <= 0 || !self) return;
+            if (enabledCount <= 0 || !self) return;
             var controller = self.gameObject.GetComponent<YujiVessel>();
             if (!controller) return;
             self.armor += StreakArmour[controller.Tier];
             // Without a registered flow buff, the streak window itself decides whether the speed
             // bonus applies.
-            bool controlledFlow = YujiBuffs.Flow ? self.HasBuff(YujiBuffs.Flow) : controller.Running;
-            if (!controlledFlow) return;
+            bool inFlow = YujiBuffs.Flow ? self.HasBuff(YujiBuffs.Flow) : controller.Running;
+            if (!inFlow) return;
 
             // Base plus per-level growth, the way CharacterBody scales these stats.
             float levelsAboveBase = Mathf.Max(self.level - 1f, 0f);
@@ -214,7 +214,7 @@ namespace GojoSatoruMod.Components
         {
             // The check runs before the original so the rejected flag is set before the damage is
             // processed; damage already rejected never uses up the block.
-            if (active > 0 && NetworkServer.active && self && damageInfo != null && !damageInfo.rejected && self.body)
+            if (enabledCount > 0 && NetworkServer.active && self && damageInfo != null && !damageInfo.rejected && self.body)
             {
                 var controller = self.body.gameObject.GetComponent<YujiVessel>();
                 if (controller && controller.TryBlock(self, damageInfo.damage))
