@@ -470,7 +470,7 @@ namespace GojoSatoruMod.Components
                 return;
             // At stat 12, parity 1 and rank 0 with a 1/60 step, seconds = 0.2, so each victim
             // takes 12 × 3.75 × 0.2 = 9.
-            float crit = LiveDamage() * parity * DamageRatePerSecond * seconds;
+            float damage = LiveDamage() * parity * DamageRatePerSecond * seconds;
             float proc = ProcRatePerSecond * seconds;
             // Crit is rolled once per cleave and shared by every victim.
             bool casterCrits = body && Util.CheckRoll(body.crit, body.master);
@@ -483,7 +483,7 @@ namespace GojoSatoruMod.Components
                 if (!health || !health.alive || !StillInside(health))
                     continue;
                 GojoDamageUtility.ApplyDamage(
-                    gameObject, health, crit, Vector3.zero, casterCrits, proc,
+                    gameObject, health, damage, Vector3.zero, casterCrits, proc,
                     CutFor(health), DamageColorIndex.Default, null, bladeShare, null, true);
             }
         }
@@ -512,9 +512,9 @@ namespace GojoSatoruMod.Components
         /// </summary>
         private bool StillInside(HealthComponent health)
         {
-            CharacterBody body = health.body;
+            CharacterBody victimBody = health.body;
             float radius = CurrentRadius;
-            return body && (body.corePosition - centre).sqrMagnitude <= radius * radius;
+            return victimBody && (victimBody.corePosition - centre).sqrMagnitude <= radius * radius;
         }
         /// <summary>
         /// The damage captured at Activate is used when the body is gone or its damage is at most
@@ -539,13 +539,13 @@ namespace GojoSatoruMod.Components
         }
         /// <summary>
         /// The angle is deterministic per cleave and cut. At rank 0, the first cut of sequence 1
-        /// sits at 47 + 83 = 130 degrees. The snip is centred on the core, with length body.radius
-        /// × 5 clamped to 4 through 10.
+        /// sits at 47 + 83 = 130 degrees. The snip is centred on the core, with length
+        /// victimBody.radius × 5 clamped to 4 through 10.
         /// </summary>
         private void DrawSnip(HealthComponent health, int ordinal)
         {
-            CharacterBody body = health ? health.body : null;
-            if (!body)
+            CharacterBody victimBody = health ? health.body : null;
+            if (!victimBody)
                 return;
             if (!StillInside(health))
                 return;
@@ -559,12 +559,12 @@ namespace GojoSatoruMod.Components
             // This guards the normalise against a near-zero vector.
             if (travel.sqrMagnitude < 0.01f)
                 travel = Vector3.right;
-            float length = Mathf.Clamp(body.radius * 5f, 4f, 10f);
+            float length = Mathf.Clamp(victimBody.radius * 5f, 4f, 10f);
             Vector3 width = Vector3.Cross(travel, Vector3.up);
             // The width direction is horizontal and perpendicular to travel, falling back to
             // forward when travel is vertical.
             width = width.sqrMagnitude > 0.0001f ? width.normalized : Vector3.forward;
-            YujiFx.Snip(body.corePosition - travel * length * 0.5f,
+            YujiFx.Snip(victimBody.corePosition - travel * length * 0.5f,
                 travel, width, length, 1.4f, snipLife);
         }
         /// <summary>
