@@ -15,8 +15,8 @@ using UnityEngine;
 namespace GojoSatoruMod.Yuji
 {
     [NetworkCompatibility(CompatibilityLevel.EveryoneMustHaveMod, VersionStrictness.EveryoneNeedSameModVersion)]
-    [BepInDependency("dev.draralix.satorugojo", "1.2.4")]
-    [BepInPlugin("dev.draralix.yujiitadori", "Yuji Itadori", "1.2.4")]
+    [BepInDependency(Plugin.PluginGuid, Plugin.PluginVersion)]
+    [BepInPlugin(PluginGuid, PluginName, PluginVersion)]
     public sealed class YujiPlugin : BaseUnityPlugin
     {
         public const string PluginGuid = "dev.draralix.yujiitadori";
@@ -36,7 +36,7 @@ namespace GojoSatoruMod.Yuji
             JujutsuStartup.Step("Yuji's vessel", YujiVessel.Initialize);
             JujutsuStartup.Step("Yuji's flow", delegate
             {
-                JujutsuHitSync.Register("yuji-flow-claim", 12f, YujiVessel.LandFlow);
+                JujutsuHitSync.Register(YujiVessel.FlowHit, YujiVessel.ClaimReach, YujiVessel.LandFlow);
             });
             // Registered last so every asset, prefab and skill it needs already exists.
             JujutsuStartup.Survivor("Yuji", YujiSurvivor.Initialize);
