@@ -80,10 +80,10 @@ namespace GojoSatoruMod.Content
             DomainIcon = GojoAssets.LoadIcon("yuji-domain", () => Draw("texYujiDomain", Shape.Vessel, Ink));
             StanceSukunaIcon = GojoAssets.LoadIcon("yuji-stance-sukuna", () => Draw("texYujiStanceSukuna", Shape.Lance, Blood));
             StanceYujiIcon = GojoAssets.LoadIcon("yuji-stance-yuji", () => Draw("texYujiStanceYuji", Shape.TwoRings, Ink));
-            // The (bool) cast uses Unity's object truthiness, so a failed or destroyed load skips
+            // The test uses Unity's object truthiness, so a failed or destroyed load skips
             // preparation instead of passing it on.
             Portrait = GojoAssets.LoadPersistentTexture("ui/yuji-portrait.png", "texYujiPortrait");
-            if ((bool)Portrait) GojoAssets.PreparePersistentTexture(Portrait);
+            if (Portrait) GojoAssets.PreparePersistentTexture(Portrait);
         }
         internal static GojoAssets.DecodedAttackSound SpawnVoice { get; private set; }
         internal static GojoAssets.DecodedAttackSound LowHealthVoice { get; private set; }

@@ -23,7 +23,7 @@ namespace GojoSatoruMod.Content
         {
             // A repeat call returns before anything is created, so the content pack never gets
             // duplicate entries.
-            if ((bool)Flow) return;   // already registered
+            if (Flow) return;   // already registered
             var flow = ScriptableObject.CreateInstance<RoR2.BuffDef>();
             flow.name = "bdYujiFlow";
             flow.buffColor = Colour;
