@@ -140,7 +140,7 @@ namespace GojoSatoruMod.Content
             // A null pick leaves the cooldown untouched, so the next call may try again at once.
             var sound = GojoAssets.PickVoice(VoiceLines);
             if (sound == null) return;
-            GojoAssets.PlayAttackSound(sound, position, 1f, 0f, "Yuji", true, false);
+            GojoAssets.PlayAttackSound(sound, position, VoiceVolume, 0f, "Yuji", true, false);
             // The cooldown restarts only when a clip actually plays; for example, a line at 30 s
             // real time blocks both voice methods until 39 s.
             nextVoiceAllowedTime = Time.realtimeSinceStartup + VoiceInterval;
@@ -153,7 +153,7 @@ namespace GojoSatoruMod.Content
         internal static void PlayLowHealthVoice(Vector3 position)
         {
             if (LowHealthVoice == null) return;
-            GojoAssets.PlayAttackSound(LowHealthVoice, position, 1f, 0f, "Yuji", true, false);
+            GojoAssets.PlayAttackSound(LowHealthVoice, position, VoiceVolume, 0f, "Yuji", true, false);
         }
 
         /// <summary>
@@ -173,7 +173,7 @@ namespace GojoSatoruMod.Content
             // 0..3.
             var sound = flashVoices[Random.Range(0, flashVoices.Length)];
             if (sound == null) return;
-            GojoAssets.PlayAttackSound(sound, position, 1f, 0f, "Yuji", true, false);
+            GojoAssets.PlayAttackSound(sound, position, VoiceVolume, 0f, "Yuji", true, false);
             nextVoiceAllowedTime = Time.realtimeSinceStartup + VoiceInterval;
         }
 
