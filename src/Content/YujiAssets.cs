@@ -256,8 +256,8 @@ namespace GojoSatoruMod.Content
                     // The inner edge moves outward with |v|: at v = 0 the two strokes span |u|
                     // 0.1..0.4, and at |v| = 0.6 they span 0.232..0.532. The strokes bow apart
                     // toward the top and bottom, and stop at |v| 0.62.
-                    float a = 0.1f + 0.22f * Mathf.Abs(v);
-                    if (Mathf.Abs(v) < 0.62f && Mathf.Abs(u) > a && Mathf.Abs(u) < a + 0.30f) color = ink;
+                    float inner = 0.1f + 0.22f * Mathf.Abs(v);
+                    if (Mathf.Abs(v) < 0.62f && Mathf.Abs(u) > inner && Mathf.Abs(u) < inner + 0.30f) color = ink;
                     break;
                 }
                 // A ring around a dark, empty interior.
@@ -318,12 +318,12 @@ namespace GojoSatoruMod.Content
                 }
                 case Shape.Lance:
                 {
-                    float a = Mathf.Clamp01((u + v + 1.2f) / 2.4f);                                   // along the diagonal: 0 at the lower-left, 1 at the tip
-                    float d = (u - v) * 0.7071f;                                                      // across it
+                    float along = Mathf.Clamp01((u + v + 1.2f) / 2.4f);                               // along the diagonal: 0 at the lower-left, 1 at the tip
+                    float across = (u - v) * 0.7071f;                                                 // across it
                     // The half-width tapers from about 0.178 at the butt to 0.018 at the tip. Both
-                    // ends are cut square because a must lie strictly inside 0..1, and Clamp01
+                    // ends are cut square because along must lie strictly inside 0..1, and Clamp01
                     // pushes everything past them onto 0 or 1.
-                    if (a > 0f && a < 1f && Mathf.Abs(d) < 0.16f * (1f - a) + 0.018f) color = ink;
+                    if (along > 0f && along < 1f && Mathf.Abs(across) < 0.16f * (1f - along) + 0.018f) color = ink;
                     break;
                 }
             }
@@ -331,10 +331,10 @@ namespace GojoSatoruMod.Content
         }
 
         /// <summary>
-        /// The test is strict, so width is half the band: Ring(r, 0.38, 0.09) covers 0.29 &lt; r
+        /// The test is strict, so halfWidth is half the band: Ring(r, 0.38, 0.09) covers 0.29 &lt; r
         /// &lt; 0.47.
         /// </summary>
-        static bool Ring(float radius, float at, float width) => Mathf.Abs(radius - at) < width;
+        static bool Ring(float radius, float at, float halfWidth) => Mathf.Abs(radius - at) < halfWidth;
         /// <summary>
         /// The bottom edge is fixed at −0.62 whatever top is passed.
         /// </summary>
