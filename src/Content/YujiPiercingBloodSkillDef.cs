@@ -40,10 +40,10 @@ namespace GojoSatoruMod.Content
             // This is the ratio of the base-class interval to the configured one, so other
             // cooldown changes scale the floor too. Example with ratio 1 and a 7 s base: twice
             // natural health gives progress 0.5 and 4.5 s, and three times or more gives 2 s.
-            float worldSeconds = natural / Mathf.Max(baseRechargeInterval, 0.0001f);
+            float cooldownScale = natural / Mathf.Max(baseRechargeInterval, 0.0001f);
             float healthMultiple = body.maxHealth / naturalMaxHealth;
             float progress = Mathf.InverseLerp(1f, FloorAtHealthMultiple, healthMultiple);
-            return Mathf.Lerp(natural, FloorSeconds * worldSeconds, progress);
+            return Mathf.Lerp(natural, FloorSeconds * cooldownScale, progress);
         }
     }
 }
