@@ -105,8 +105,8 @@ namespace GojoSatoruMod.Content
                 $"\n\n{StatText.EnergyRule()}");
 
             LanguageAPI.Add("CODEX_YUJI_SECONDARY_NAME", "Manji Kick");
-            // The 3 s here matches the kick's Cooldown in YujiSurvivor and
-            // Costs.ManjiKickCooldown; none of them is read from the others.
+            // The 3 s here matches Costs.ManjiKickCooldown, which the kick's Cooldown in
+            // YujiSurvivor reads; the text does not read it.
             LanguageAPI.Add("CODEX_YUJI_SECONDARY_DESCRIPTION",
                 "A turning kick for " + StatText.Damage(StatText.Percent(6.8f) + " damage") +
                 $" that throws enemies {StatText.Utility("upward")} and a little away, and can " + StatText.Damage("Black Flash") +

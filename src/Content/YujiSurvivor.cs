@@ -46,32 +46,32 @@ namespace GojoSatoruMod.Content
             MixamoCharacterModel characterModel = new MixamoCharacterModel("Yuji", "yuji.model", "yuji",
                 JujutsuConfig.YujiModelScale?.Value ?? 1.2f, "yuji.anim");
 
-            // Keys name the four main slots. Cooldowns and energy costs are literals that match
-            // Costs and the numbers in YujiLanguage's text, so all three must change together.
+            // Keys name the four main slots. Cooldowns and energy costs come from Costs and match
+            // the numbers in YujiLanguage's text, so both must change together.
             Dictionary<string, JujutsuNewcomers.SkillSlot> primarySlots = new()
             {
                 ["Primary"] = new()
                 {
                     Name = "YujiDivergentFist", TokenSuffix = "PRIMARY", State = typeof(YujiDivergentFistState),
-                    Icon = YujiAssets.DivergentIcon, Cooldown = 0f,
+                    Icon = YujiAssets.DivergentIcon, Cooldown = Costs.DivergentFistCooldown,
                     MustKeyPress = false,
                     Priority = InterruptPriority.Any
                 },
                 ["Secondary"] = new()
                 {
                     Name = "YujiManjiKick", TokenSuffix = "SECONDARY", State = typeof(YujiManjiKickState),
-                    Icon = YujiAssets.KickIcon, Cooldown = 3f
+                    Icon = YujiAssets.KickIcon, Cooldown = Costs.ManjiKickCooldown
                 },
                 ["Utility"] = new()
                 {
                     Name = "YujiRush", TokenSuffix = "UTILITY", State = typeof(YujiRushState),
-                    Icon = YujiAssets.RushIcon, Cooldown = 7f, MaxStock = 1
+                    Icon = YujiAssets.RushIcon, Cooldown = Costs.RushCooldown, MaxStock = Costs.RushCharges
                 },
                 ["Special"] = new()
                 {
                     Name = "YujiBlackFlash", TokenSuffix = "FLASH", State = typeof(YujiBlackFlashState),
-                    Icon = YujiAssets.FlashIcon, Cooldown = 14f,
-                    EnergyCost = 35f, Priority = InterruptPriority.PrioritySkill,
+                    Icon = YujiAssets.FlashIcon, Cooldown = Costs.BlackFlashCooldown,
+                    EnergyCost = Costs.BlackFlashEnergy, Priority = InterruptPriority.PrioritySkill,
                     Alternatives = new[]
                     {
                         new JujutsuNewcomers.SkillSlot
@@ -79,8 +79,8 @@ namespace GojoSatoruMod.Content
                             // Nested under Special's Alternatives rather than given its own key,
                             // so it belongs to the Special slot.
                             Name = "YujiSoulStrike", TokenSuffix = "SOUL", State = typeof(YujiSoulStrikeState),
-                            Icon = YujiAssets.SoulIcon, Cooldown = 10f,
-                            EnergyCost = 26f, Priority = InterruptPriority.PrioritySkill
+                            Icon = YujiAssets.SoulIcon, Cooldown = Costs.SoulStrikeCooldown,
+                            EnergyCost = Costs.SoulStrikeEnergy, Priority = InterruptPriority.PrioritySkill
                         }
                     }
                 }
@@ -94,15 +94,15 @@ namespace GojoSatoruMod.Content
                 ["SideDomain"] = new()
                 {
                     Name = "YujiDomain", TokenSuffix = "DOMAIN", State = typeof(YujiDomainState),
-                    Icon = YujiAssets.DomainIcon, Cooldown = 70f,
+                    Icon = YujiAssets.DomainIcon, Cooldown = Costs.DomainCooldown,
                     EnergyCostFraction = JujutsuConfig.DomainEnergyFraction.Value,
                     Priority = InterruptPriority.PrioritySkill
                 },
                 ["SideKick"] = new()
                 {
                     Name = "YujiDivergentQuake", TokenSuffix = "QUAKE", State = typeof(YujiDivergentImpactState),
-                    Icon = YujiAssets.ImpactIcon, Cooldown = 16f,
-                    EnergyCost = 35f,
+                    Icon = YujiAssets.ImpactIcon, Cooldown = Costs.DivergentImpactCooldown,
+                    EnergyCost = Costs.DivergentImpactEnergy,
                     Priority = InterruptPriority.PrioritySkill,
                     Alternatives = new[]
                     {
@@ -112,8 +112,8 @@ namespace GojoSatoruMod.Content
                             // label are the second variant ConfigureBody hands to the HUD for that
                             // slot.
                             Name = "YujiScissors", TokenSuffix = "SCISSORS", State = typeof(YujiScissorsState),
-                            Icon = YujiAssets.ScissorsIcon, Cooldown = 2f,
-                            EnergyCost = 6f, MaxStock = 3,
+                            Icon = YujiAssets.ScissorsIcon, Cooldown = Costs.ScissorsCooldown,
+                            EnergyCost = Costs.ScissorsEnergy, MaxStock = Costs.ScissorsCharges,
                             MustKeyPress = false, Priority = InterruptPriority.Skill
                         }
                     }
@@ -121,9 +121,9 @@ namespace GojoSatoruMod.Content
                 ["SideReach"] = new()
                 {
                     Name = "YujiPiercingBlood", TokenSuffix = "BLOOD", State = typeof(YujiPiercingBloodState),
-                    Icon = YujiAssets.BloodIcon, Cooldown = 7f,
+                    Icon = YujiAssets.BloodIcon, Cooldown = Costs.PiercingBloodCooldown,
                     MakeSkillDef = () => ScriptableObject.CreateInstance<YujiPiercingBloodSkillDef>(),
-                    EnergyCost = 12f, Priority = InterruptPriority.PrioritySkill
+                    EnergyCost = Costs.PiercingBloodEnergy, Priority = InterruptPriority.PrioritySkill
                 }
             };
 
@@ -239,8 +239,8 @@ namespace GojoSatoruMod.Content
         internal static class Costs
         {
             /// <summary>
-            /// Named copies of the numbers that the slot dictionaries and YujiLanguage write as
-            /// literals; nothing ties them together, so each edit must be repeated in those places.
+            /// The numbers the slot dictionaries read; YujiLanguage writes them as literals, so
+            /// each edit must be repeated there.
             /// </summary>
             internal const float DivergentFistCooldown = 0f;
             internal const float ManjiKickCooldown = 3f;
