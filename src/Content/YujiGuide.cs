@@ -38,9 +38,9 @@ namespace GojoSatoruMod.Content
 
         internal static GuideBook Build()
         {
-            // Pay pairs a label with a cost; barrel reaches the reader only through the shared
+            // Pay pairs a label with a cost; costs reaches the reader only through the shared
             // energy page added in the chain below.
-            GuideEnergy barrel = GuideEnergy.Of()
+            GuideEnergy costs = GuideEnergy.Of()
                 .Pay(Name(Primary), 5f)
                 .Pay("a " + Name(Quake) + " pulse", 8f)
                 .Pay("your {Special}", 8f);
@@ -56,7 +56,7 @@ namespace GojoSatoruMod.Content
                 .Add(AtAGlance())
                 .Add(Fist())
                 .Add(Moves())
-                .Add(GuideShared.Energy(barrel).As("energy@3"))
+                .Add(GuideShared.Energy(costs).As("energy@3"))
                 .Add(CertainFlash())
                 .Add(SoulStrike())
                 .Add(PiercingBlood())
@@ -182,7 +182,7 @@ namespace GojoSatoruMod.Content
         {
             // The same target is reused by the first and third cards so both point at the
             // Secondary skill icon.
-            GuideTarget key = GuideTarget.Skill(SkillSlot.Secondary);
+            GuideTarget target = GuideTarget.Skill(SkillSlot.Secondary);
             // This page id is also the second argument of the airborne moment in Build, so
             // renaming one without the other breaks the link between them.
             return GuidePage.Of("yuji.quake@2", "{Secondary}: the stamp",
@@ -190,7 +190,7 @@ namespace GojoSatoruMod.Content
                     .Keys(GuideCap.Tap(GuideKey.Secondary))
                     .Say("Stamp the ground: a wave, then a wider one, each stunning all" +
                         " but bosses. You cannot move meanwhile.")
-                    .At(key)
+                    .At(target)
                     .Teaches(Quake),
                 GuideCard.Of("Straight to the top")
                     .Say("If a wave catches anything, you enter the flow at its" +
@@ -200,7 +200,7 @@ namespace GojoSatoruMod.Content
                 GuideCard.Of("Ground only")
                     .Say("In the air its icon greys out and {Secondary} does nothing," +
                         " costing nothing. Land, then press it.")
-                    .At(key)
+                    .At(target)
                     .Teaches(Quake)
                     .Anchored(typeof(GroundedCursedEnergySkillDef)))
                 .If(SecondaryIs(Quake));
@@ -209,7 +209,7 @@ namespace GojoSatoruMod.Content
         private static GuidePage ScissorsPage()
         {
             // Shared by the two tap and hold cards, both pointing at the Secondary icon.
-            GuideTarget key = GuideTarget.Skill(SkillSlot.Secondary);
+            GuideTarget target = GuideTarget.Skill(SkillSlot.Secondary);
             // Gated on the Scissors token, the counterpart of the Quake page that uses the same
             // slot.
             return GuidePage.Of("yuji.scissors@2", "{Secondary}: the ink cut",
@@ -217,13 +217,13 @@ namespace GojoSatoruMod.Content
                     .Keys(GuideCap.Tap(GuideKey.Secondary), GuideCap.Words("one cut").Then)
                     .Say("Tap {Secondary}: an ink X lands on what you look at, near or" +
                         " far, up or down, and cuts everything in it once.")
-                    .At(key)
+                    .At(target)
                     .Teaches(Scissors),
                 GuideCard.Of("Tap one, hold both")
                     .Keys(GuideCap.Hold(GuideKey.Secondary), GuideCap.Words("both cuts").Then)
                     .Say("Hold {Secondary} to throw both charges back to back. Kept" +
                         " held, it cuts again as each charge returns, while energy lasts.")
-                    .At(key)
+                    .At(target)
                     .Teaches(Scissors),
                 GuideCard.Of("It finds the target")
                     .Say("Look near an enemy and the X centres on it. Walls do not stop" +
@@ -236,7 +236,7 @@ namespace GojoSatoruMod.Content
         {
             // The blood lance is on the side strip key, not a locator slot, which is why this page
             // has no If predicate.
-            GuideTarget key = GuideTarget.Strip(GuideKey.Ability1);
+            GuideTarget target = GuideTarget.Strip(GuideKey.Ability1);
             const float opening = 0.34f;
             // Derived from opening, so the timeline spans 0.34 × 3 = 1.02: the first zone covers 0
             // to 0.34 and the second covers 0.34 to 1.02.
@@ -262,7 +262,7 @@ namespace GojoSatoruMod.Content
                     })
                     .Say("Hold {Side1}: after a short gather, a blood jet fires down the" +
                         " crosshair through every enemy. Sweep your aim to drag it.")
-                    .At(key)
+                    .At(target)
                     .Teaches(Blood),
                 GuideCard.Of("It runs on the bar")
                     .Say(GuideText.Energy(8f) + " to open, then "
