@@ -14,7 +14,7 @@ using UnityEngine;
 
 namespace GojoSatoruMod.Content
 {
-    /// <summary>Yuji's own sprites, drawn as flat one-colour symbols, plus her portrait and voice lines.</summary>
+    /// <summary>Yuji's own sprites, drawn as flat one-colour symbols, plus his portrait and voice lines.</summary>
     internal static class YujiAssets
     {
         /// <summary>

@@ -7,7 +7,7 @@ using UnityEngine;
 
 namespace GojoSatoruMod.Content
 {
-    /// <summary>Yuji's buffs: her Flow, and the domain's hold marker.</summary>
+    /// <summary>Yuji's buffs: his Flow, and the domain's hold marker.</summary>
     internal static class YujiBuffs
     {
         /// <summary>
